@@ -1,0 +1,7 @@
+namespace IxteBex
+{
+    /// <summary>
+    /// Record equality and ToString are generated from both Username and Password.
+    /// </summary>
+    public sealed record AccountResult(string Username, string Password);
+}
