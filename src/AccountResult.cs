@@ -4,4 +4,7 @@ namespace IxteBex
     /// Record equality and ToString are generated from both Username and Password.
     /// </summary>
     public sealed record AccountResult(string Username, string Password);
+
+    /// <summary>Режим окна аккаунта.</summary>
+    public enum AccountMode { Add, ChangePassword }
 }

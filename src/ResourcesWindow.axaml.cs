@@ -1594,12 +1594,15 @@ public partial class ResourcesWindow : Window
             var clip = Clipboard;
             // Without a clipboard the method stops here, and nothing is copied.
             if (clip == null) { await Dialogs.WarnAsync(this, "IxteBex", "Буфер обмена недоступен."); return; }
-            var data = new Avalonia.Input.DataObject();
-            // The clipboard receives both the decoded bitmap and the file path, so image targets
+            var item = new Avalonia.Input.DataTransferItem();
+            // The clipboard receives both the decoded bitmap and the file, so image targets
             // and file targets can each paste it.
-            data.Set("image/png", bmp);
-            data.Set(Avalonia.Input.DataFormats.Files, new[] { path });
-            await clip.SetDataObjectAsync(data);
+            item.SetBitmap(bmp);
+            var file = await StorageProvider.TryGetFileFromPathAsync(new Uri(path));
+            if (file != null) item.SetFile(file);
+            var data = new Avalonia.Input.DataTransfer();
+            data.Add(item);
+            await clip.SetDataAsync(data);
             await Dialogs.InfoAsync(this, "IxteBex", "Скриншот скопирован в буфер обмена.");
         }
         catch (Exception ex) { await Dialogs.ErrorAsync(this, "IxteBex", "Не удалось скопировать:\n" + ex.Message); }

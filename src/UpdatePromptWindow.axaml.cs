@@ -4,6 +4,9 @@ using Avalonia.Input;
 
 namespace IxteBex;
 
+/// <summary>Выбор пользователя в окне обновления.</summary>
+public enum UpdateChoice { Install, Browser, Cancel }
+
 public partial class UpdatePromptWindow : Window
 {
     public UpdatePromptWindow() : this("", "", false) { }
