@@ -156,7 +156,7 @@ public static class LocalInstanceService
     }
 
     /// <summary>Минимальный <c>launcher_profiles.json</c> — без него установщики падают с «Unable to find launcher_profiles».</summary>
-    private static void EnsureLauncherProfiles(string dir)
+    internal static void EnsureLauncherProfiles(string dir)
     {
         var file = Path.Combine(dir, "launcher_profiles.json");
         if (File.Exists(file)) return;
@@ -234,7 +234,7 @@ public static class LocalInstanceService
     /// <summary>
     /// Скачивает NeoForge installer и ставит клиент.
     /// </summary>
-    private static async Task InstallNeoForgeClientAsync(LocalInstance inst, string dir, Action<int, int, string> P,
+    internal static async Task InstallNeoForgeClientAsync(LocalInstance inst, string dir, Action<int, int, string> P,
         Action<string>? logger, CancellationToken ct)
     {
         // Only these two game versions map to a NeoForge prefix. For example, "1.21.1" gives
