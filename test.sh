@@ -4,7 +4,7 @@ set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build tests/IxteBex.Tests
 rm -f stubs/.run/env
-python3 stubs/server.py &
+python3 stubs/server.py 2>"${TMPDIR:-/tmp}/ixtebex-stubs.log" &
 STUB=$!
 trap 'kill $STUB 2>/dev/null || true' EXIT
 for _ in $(seq 120); do [ -f stubs/.run/env ] && break; sleep 0.5; done

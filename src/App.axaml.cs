@@ -15,6 +15,7 @@ public partial class App : Application
         {
             var settings = SettingsService.Load();
             LocalAccounts.Initialize(settings);
+            desktop.MainWindow = new MainWindow(settings);
         }
         base.OnFrameworkInitializationCompleted();
     }

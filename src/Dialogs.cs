@@ -26,7 +26,7 @@ public static class Dialogs
     private static async Task<ButtonResult> ShowAsync(Window owner, string title, string message, ButtonEnum buttons, Icon icon)
     {
         var box = MessageBoxManager.GetMessageBoxStandard(title, message, buttons, icon,
-                                                          WindowStartupLocation.CenterScreen);
+                                                          windowStartupLocation: WindowStartupLocation.CenterScreen);
         // The box is modal only over a visible owner. With no owner, or a hidden one, it opens on
         // its own, centred on screen.
         if (owner != null && owner.IsVisible)
