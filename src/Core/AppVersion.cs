@@ -53,7 +53,8 @@ public static class AppVersion
         if (!HasLetterSuffix(a) && !HasLetterSuffix(b)
             && Version.TryParse(a, out var va) && Version.TryParse(b, out var vb))
         {
-            return va.CompareTo(vb);
+            // A part that one side lacks counts as 0 here too, so "1.2" equals "1.2.0.0".
+            return Pad(va).CompareTo(Pad(vb));
         }
 
         var pa = a.Split('.', '-', '+');
@@ -69,6 +70,8 @@ public static class AppVersion
         }
         return 0;
     }
+
+    private static Version Pad(Version v) => new(v.Major, v.Minor, Math.Max(v.Build, 0), Math.Max(v.Revision, 0));
 
     private static bool HasLetterSuffix(string v)
     {
