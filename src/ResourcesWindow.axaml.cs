@@ -234,7 +234,6 @@ public partial class ResourcesWindow : Window
         g.Children.Add(nameTb);
 
         var sub = new TextBlock { Text = r.Subtitle, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, Foreground = Brush("Subtext"), FontSize = 12 };
-        r.SubTb = sub;
         Grid.SetColumn(sub, 2); g.Children.Add(sub);
 
         var date = new TextBlock { Text = r.DateText, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, Foreground = Brush("Subtext"), FontSize = 12 };
@@ -476,8 +475,8 @@ public partial class ResourcesWindow : Window
         LblListTitle.Text = "Миры";
         var dir = Path.Combine(_instDir, "saves");
         Directory.CreateDirectory(dir);
-        HeaderGrid.ColumnDefinitions = new ColumnDefinitions("*,150,100");
-        AddHeader("Название", 0); AddHeader("Последняя игра", 1); AddHeader("Размер", 2);
+        HeaderGrid.ColumnDefinitions = new ColumnDefinitions("*,100,150");
+        AddHeader("Название", 0); AddHeader("Размер", 1); AddHeader("Последняя игра", 2);
 
         var list = new DirectoryInfo(dir).EnumerateDirectories()
             .OrderByDescending(d => d.LastWriteTimeUtc).ToList();
@@ -942,7 +941,10 @@ public partial class ResourcesWindow : Window
             if (done % 5 == 0 || done == total) onProgress?.Invoke(done, total);
         }
         foreach (var d in Directory.EnumerateDirectories(src))
-            CopyDir(d, Path.Combine(dst, Path.GetFileName(d)), (n, t) => { done = n; if (done % 5 == 0 || done == total) onProgress?.Invoke(done, total); });
+        {
+            int before = done;
+            CopyDir(d, Path.Combine(dst, Path.GetFileName(d)), (n, t) => { done = before + n; if (done % 5 == 0 || done == total) onProgress?.Invoke(done, total); });
+        }
     }
 
     private static string? ResolveInside(string baseDir, string name)

@@ -32,7 +32,7 @@ public sealed class LaunchTarget
     public string Xms { get; init; }
     /// <summary>Максимальный размер кучи JVM. Null - по умолчанию.</summary>
     public string Xmx { get; init; }
-    /// <summary>Дополнительные аргументы JVM. Null - нет.</summary>
+    /// <summary>Дополнительные аргументы JVM. Null - глобальные, пустая строка - нет.</summary>
     public string ExtraJvmArgs { get; init; }
 }
 
@@ -85,7 +85,7 @@ public static class LaunchTargetFactory
             RequiresAuth = true,
             Xms = ov ? NullIfEmpty(xms) : null,
             Xmx = ov ? NullIfEmpty(xmx) : null,
-            ExtraJvmArgs = ov ? NullIfEmpty(extra) : null
+            ExtraJvmArgs = ov ? (extra ?? "").Trim() : null
         };
     }
 
@@ -121,7 +121,7 @@ public static class LaunchTargetFactory
             AddNeoForgeOpens = addOpens,
             Xms = ov ? NullIfEmpty(xms) : null,
             Xmx = ov ? NullIfEmpty(xmx) : null,
-            ExtraJvmArgs = ov ? NullIfEmpty(extra) : null
+            ExtraJvmArgs = ov ? (extra ?? "").Trim() : null
         };
     }
 

@@ -34,14 +34,16 @@ public class CoreRulesTests
     public void StoredJvmSettingsWinOverBuildAndGlobal()
     {
         var global = new LauncherSettings { Xms = "1G", Xmx = "2G", ExtraJvmArgs = "-Dglobal" };
-        var legacy = new LocalInstance { Id = "rules", Xms = "", Xmx = "6G", ExtraJvmArgs = null };
-        var key = ProfileSettingsService.LocalKey("rules-" + Guid.NewGuid().ToString("N")[..6]);
+        var legacy = new LocalInstance { Id = "rules-" + Guid.NewGuid().ToString("N")[..6], Mc = "1.21.1", Xms = "", Xmx = "6G", ExtraJvmArgs = null };
+        var key = ProfileSettingsService.LocalKey(legacy.Id);
 
         Assert.Equal((true, "1G", "6G", ""), ProfileSettingsService.Resolve(key, global, legacy));
         ProfileSettingsService.Set(key, new ProfileJvmSettings { UseCustom = false, Xmx = "8G" });
         Assert.Equal((false, "1G", "2G", "-Dglobal"), ProfileSettingsService.Resolve(key, global, legacy));
         ProfileSettingsService.Set(key, new ProfileJvmSettings { UseCustom = true, Xmx = "8G" });
         Assert.Equal((true, "1G", "8G", ""), ProfileSettingsService.Resolve(key, global, legacy));
+        // Own settings with no arguments launch with none, not with the global ones.
+        Assert.Equal("", LaunchTargetFactory.FromLocalInstance(legacy, global).ExtraJvmArgs);
     }
 
     [Fact]
