@@ -8,15 +8,8 @@ namespace IxteBex.Tests;
 /// <summary>The main window's jobs, through the stand-ins (site, sign-in, Mojang).</summary>
 public class MainWindowTests
 {
-    /// <summary>Pumps the UI until <paramref name="done"/>, for network work too.</summary>
-    static void Wait(Func<bool> done)
-    {
-        for (var end = DateTime.UtcNow.AddMinutes(2); !done(); Thread.Sleep(10))
-        {
-            if (DateTime.UtcNow > end) throw new TimeoutException();
-            Ui.Pump();
-        }
-    }
+    /// <summary>Pumps the UI until <paramref name="done"/>, with room for installs over the network.</summary>
+    static void Wait(Func<bool> done) => Ui.Until(done, 120);
 
     static void Done(Task task) { Wait(() => task.IsCompleted); task.GetAwaiter().GetResult(); }
 

@@ -18,9 +18,9 @@ static class Ui
         for (int i = 0; i < 3; i++) { AvaloniaHeadlessPlatform.ForceRenderTimerTick(); Dispatcher.UIThread.RunJobs(); }
     }
 
-    public static void Until(Func<bool> done)
+    public static void Until(Func<bool> done, int seconds = 10)
     {
-        for (var end = DateTime.UtcNow.AddSeconds(10); !done(); Thread.Sleep(10))
+        for (var end = DateTime.UtcNow.AddSeconds(seconds); !done(); Thread.Sleep(10))
         {
             if (DateTime.UtcNow > end) throw new TimeoutException();
             Pump();
