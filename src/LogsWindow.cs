@@ -12,6 +12,8 @@ namespace IxteBex;
 public partial class LogsWindow : Window
 {
     private readonly DispatcherTimer _timer;
+    // Длина лога в памяти на момент «Очистить вид»: показываем только то, что записано после.
+    private int _clearedLength;
 
     public LogsWindow()
     {
@@ -58,7 +60,7 @@ public partial class LogsWindow : Window
         // assigned, so skip until both exist.
         if (TxtLog == null || CmbLevel == null) return;
 
-        var content    = Core.LogService.Snapshot();
+        var content    = Core.LogService.Snapshot()[_clearedLength..];
         int levelIndex = CmbLevel.SelectedIndex;
         if (levelIndex > 0)
         {
@@ -72,8 +74,6 @@ public partial class LogsWindow : Window
         // перезаливаем текст только когда изменился, иначе скролл и выделение так и прыгают каждую секунду
         if (TxtLog.Text != content)
         {
-            // This also undoes Clear: an emptied box differs from the snapshot, so the next tick
-            // or entry refills it.
             TxtLog.Text = content;
             // Posted so the caret moves after the new text is laid out; putting it at the end
             // scrolls to the newest entry.
@@ -95,7 +95,11 @@ public partial class LogsWindow : Window
     }
 
     // Чистит только вид в окне, сам лог-файл на диске не трогаем.
-    private void BtnClear_Click(object? sender, RoutedEventArgs e) => TxtLog.Text = "";
+    private void BtnClear_Click(object? sender, RoutedEventArgs e)
+    {
+        _clearedLength = Core.LogService.Snapshot().Length;
+        RefreshLog();
+    }
 
     private void BtnClose_Click(object? sender, RoutedEventArgs e) => Close();
 }

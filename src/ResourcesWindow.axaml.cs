@@ -943,7 +943,8 @@ public partial class ResourcesWindow : Window
         foreach (var d in Directory.EnumerateDirectories(src))
         {
             int before = done;
-            CopyDir(d, Path.Combine(dst, Path.GetFileName(d)), (n, t) => { done = before + n; if (done % 5 == 0 || done == total) onProgress?.Invoke(done, total); });
+            // Each count the nested copy reports is handed on, offset by the files before it.
+            CopyDir(d, Path.Combine(dst, Path.GetFileName(d)), (n, t) => { done = before + n; onProgress?.Invoke(done, total); });
         }
     }
 
@@ -1085,9 +1086,9 @@ public partial class ResourcesWindow : Window
                 // entry, and the entry is not counted as installed.
                 var dest = ResolveInside(dir, mod.Filename)
                     ?? throw new Exception("Недопустимое имя файла");
-                // Entries with neither a URL nor a Modrinth source plus version id install nothing
-                // and are not counted. Files written by this window's export carry only filename,
-                // size and sha512.
+                // Entries with a URL, or with a Modrinth source plus version id, are fetched from
+                // there. Files written by this window's export carry only filename, size and
+                // sha512, and are fetched from the catalogue version that holds that hash.
                 if (!string.IsNullOrEmpty(mod.ModrinthUrl))
                 {
                     await Downloader.DownloadAsync(mod.ModrinthUrl!, dest);
@@ -1095,9 +1096,12 @@ public partial class ResourcesWindow : Window
                     {
                         var got = await HashUtil.ComputeAsync(dest, "sha512");
                         // The hash is compared ignoring case, so upper- and lower-case hex strings
-                        // are treated as equal.
+                        // are treated as equal. A file that fails is removed again.
                         if (!string.Equals(got, mod.Sha512, StringComparison.OrdinalIgnoreCase))
+                        {
+                            File.Delete(dest);
                             throw new Exception("Хеш не совпал");
+                        }
                     }
                     installed++;
                 }
@@ -1108,6 +1112,16 @@ public partial class ResourcesWindow : Window
                     // The primary file is preferred, and otherwise the first file listed is used.
                     var file = v.Files.FirstOrDefault(f => f.Primary) ?? v.Files.First();
                     if (file == null) continue;
+                    await ModrinthService.DownloadFileAsync(file, dest);
+                    installed++;
+                }
+                else if (!string.IsNullOrEmpty(mod.Sha512))
+                {
+                    // An entry the catalogue does not know is logged and not counted.
+                    var file = (await ModrinthService.GetVersionsByHashesAsync(new[] { mod.Sha512! })).Values
+                        .SelectMany(v => v.Files)
+                        .FirstOrDefault(f => string.Equals(f.Hashes.GetValueOrDefault("sha512"), mod.Sha512, StringComparison.OrdinalIgnoreCase))
+                        ?? throw new Exception("Нет в каталоге Modrinth");
                     await ModrinthService.DownloadFileAsync(file, dest);
                     installed++;
                 }
@@ -1425,7 +1439,8 @@ public partial class ResourcesWindow : Window
 
         try
         {
-            var updates = await ModrinthService.CheckUpdatesAsync(hashes);
+            // As in the catalogue window, the loader filters only mods.
+            var updates = await ModrinthService.CheckUpdatesAsync(hashes, _gameVersion, subdir == "mods" ? _loader : null);
             if (updates.Count == 0)
             {
                 await Dialogs.InfoAsync(this, "IxteBex", $"Все {label} актуальны.");

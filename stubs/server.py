@@ -357,6 +357,10 @@ def search(qs):
             'offset': offset, 'limit': limit, 'total_hits': len(hits)}
 
 
+def fits(v, gv, ld):
+    return (not gv or set(gv) & set(v['game_versions'])) and (not ld or set(ld) & set(v['loaders']))
+
+
 def modrinth(method, path, qs, body):
     if not path.startswith('/v2/'):
         return NOT_FOUND
@@ -372,17 +376,22 @@ def modrinth(method, path, qs, body):
         if len(parts) == 2:
             return 200, p
         gv, ld = json_list(qs, 'game_versions'), json_list(qs, 'loaders')
-        return 200, [v for v in map(VERSIONS.get, p['versions'])
-                     if (not gv or set(gv) & set(v['game_versions'])) and (not ld or set(ld) & set(v['loaders']))]
+        return 200, [v for v in map(VERSIONS.get, p['versions']) if fits(v, gv, ld)]
     if method == 'GET' and parts[0] == 'version' and len(parts) == 2:
         v = VERSIONS.get(parts[1])
         return (200, v) if v else NOT_FOUND
-    if method == 'POST' and parts == ['version_files']:
+    if method == 'POST' and parts in (['version_files'], ['version_files', 'update']):
         req = json.loads(body or b'{}')
         if req.get('algorithm', 'sha1') not in ('sha1', 'sha512') or not isinstance(req.get('hashes'), list):
             raise ValueError('expected {"hashes": [...], "algorithm": "sha1"|"sha512"}')
         found = {str(h): VERSIONS.get(BY_HASH.get(str(h).lower())) for h in req['hashes']}
-        return 200, {h: v for h, v in found.items() if v and v['files'][0]['hashes'][req.get('algorithm', 'sha1')] == h.lower()}
+        found = {h: v for h, v in found.items() if v and v['files'][0]['hashes'][req.get('algorithm', 'sha1')] == h.lower()}
+        if parts == ['version_files']:
+            return 200, found
+        gv, ld = req.get('game_versions'), req.get('loaders')   # newest version of each file's project that meets them
+        newest = {h: next((n for n in map(VERSIONS.get, PROJECTS[v['project_id']]['versions']) if fits(n, gv, ld)), None)
+                  for h, v in found.items()}
+        return 200, {h: n for h, n in newest.items() if n}
     return NOT_FOUND
 
 

@@ -72,7 +72,7 @@ public static class LaunchService
             };
 
             var args = new List<string> { "-Xms" + (target.Xms ?? settings.Xms), "-Xmx" + (target.Xmx ?? settings.Xmx) };
-            args.AddRange((target.ExtraJvmArgs ?? settings.ExtraJvmArgs ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+            args.AddRange((target.ExtraJvmArgs ?? settings.ExtraJvmArgs ?? "").Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries));
             if (game["arguments"]?["jvm"] != null)
                 args.AddRange(Expand(ArgNodes(game, "jvm").Concat(ArgNodes(loader, "jvm")), features, vars));
             else

@@ -132,23 +132,30 @@ public static class ModrinthService
     }
 
     /// <summary>
-    /// Есть ли обновление для установленных файлов: для каждого sha512 берем версию,
+    /// Есть ли обновление для установленных файлов: для каждого sha512 берем самую свежую версию
+    /// того же проекта (version_files/update, с фильтрами по версии игры и загрузчику),
     /// сверяем первый из файлов этой версии с текущим именем на диске.
     /// </summary>
     public static async Task<Dictionary<string, ModrinthVersion?>> CheckUpdatesAsync(
-        Dictionary<string, string> fileHashes, CancellationToken ct = default)
+        Dictionary<string, string> fileHashes, string? gameVersion = null, string? loader = null, CancellationToken ct = default)
     {
-        // Only files whose name differs from the matched version's file get an entry. Unknown
+        // Only files whose name differs from the newest version's file get an entry. Unknown
         // hashes and up-to-date files are absent.
         var result = new Dictionary<string, ModrinthVersion?>();
-        var versionsByHash = await GetVersionsByHashesAsync(fileHashes.Values.ToList(), ct);
+        var hashes = fileHashes.Values.Distinct().Take(100).ToList();
+        if (hashes.Count == 0) return result;
+        var req = new Dictionary<string, object> { ["hashes"] = hashes, ["algorithm"] = "sha512" };
+        if (!string.IsNullOrEmpty(gameVersion)) req["game_versions"] = new[] { gameVersion };
+        if (!string.IsNullOrEmpty(loader)) req["loaders"] = new[] { loader };
+        string resp = await Http.PostJsonAsync($"{BaseUrl}/version_files/update", JsonSerializer.Serialize(req), ct);
+        var versionsByHash = JsonSerializer.Deserialize<Dictionary<string, ModrinthVersion>>(resp, Json.CaseInsensitive) ?? new();
         foreach (var (filePath, hash) in fileHashes)
         {
             if (!versionsByHash.TryGetValue(hash, out var ver)) continue;
             // The file flagged as primary is preferred. A version with no files yields null and is
             // skipped.
             var primary = ver.Files.FirstOrDefault(f => f.Primary) ?? ver.Files.FirstOrDefault();
-            // Изменилось имя файла = на Modrinth есть более свежая сборка этого же проекта.
+            // Другое имя файла = самая свежая подходящая версия проекта не та, что на диске.
             if (primary != null && !string.Equals(primary.Filename, filePath, StringComparison.OrdinalIgnoreCase))
                 result[filePath] = ver;
         }
@@ -157,7 +164,7 @@ public static class ModrinthService
 
     /// <summary>
     /// Скачивает файл версии с проверкой SHA-512 из манифеста Modrinth. Если хеша в ответе нет,
-    /// проверку пропускаем молча, но если есть и не сошелся, бросаем исключение,
+    /// проверку пропускаем молча, но если есть и не сошелся, удаляем файл и бросаем исключение,
     /// чтобы вызывающая сторона поняла, что файл битый.
     /// </summary>
     public static async Task DownloadFileAsync(
@@ -169,7 +176,10 @@ public static class ModrinthService
         {
             string actual = await HashUtil.ComputeAsync(destPath, "sha512", ct);
             if (!string.Equals(actual, expected, StringComparison.OrdinalIgnoreCase))
+            {
+                File.Delete(destPath);
                 throw new Exception($"Хеш не совпал после скачивания: {file.Filename}");
+            }
         }
     }
 

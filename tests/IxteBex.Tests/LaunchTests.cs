@@ -37,6 +37,19 @@ public class LaunchTests
     }
 
     [Fact]
+    public async Task BuildJvmArgumentsOnSeveralLinesAllReachTheJvm()
+    {
+        var s = TestSetup.SiteSettings();
+        var inst = await InstalledBuild("vanilla");
+        ProfileSettingsService.Set(ProfileSettingsService.LocalKey(inst.Id),
+            new ProfileJvmSettings { UseCustom = true, ExtraJvmArgs = "-XX:+PrintCommandLineFlags\n-Dixtebex.line2=yes" });
+
+        var line = await LaunchAndReadLog(LaunchTargetFactory.FromLocalInstance(inst, s), s);
+
+        Assert.Contains("version=1.21.1", line);
+    }
+
+    [Fact]
     public async Task FabricBuildLaunchesThroughLoader()
     {
         var s = TestSetup.SiteSettings();

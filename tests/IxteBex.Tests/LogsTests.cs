@@ -31,4 +31,21 @@ public class LogsTests
         Assert.Contains("later " + id, Shown(2));
         w.Close();
     }
+
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void ClearedViewShowsOnlyNewerLines()
+    {
+        var id = Guid.NewGuid().ToString("N")[..6];
+        LogService.Log("[Test] before " + id);
+        var w = new LogsWindow();
+        w.Show();
+        var box = w.FindControl<TextBox>("TxtLog")!;
+        Ui.Click(Ui.Btn(w, "Очистить вид"));
+        Assert.Equal("", box.Text);
+        LogService.Log("[Test] after " + id);
+        Ui.Until(() => box.Text!.Contains("after " + id));
+        Assert.DoesNotContain("before " + id, box.Text);
+        Assert.Contains("before " + id, LogService.Snapshot());
+        w.Close();
+    }
 }

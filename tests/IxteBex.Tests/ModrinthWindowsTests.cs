@@ -70,25 +70,73 @@ public class ModrinthWindowsTests
         w.Close();
     }
 
-    [AvaloniaFact]
-    public async Task OldNamedJarOfAKnownVersionIsUpdated()
+    /// <summary>Downloads a catalogue version's file into a folder of the build, as the catalogue window does.</summary>
+    static async Task<ModrinthFile> Install(string folder, string slug, string? number = null)
     {
-        var dir = TestSetup.TempDir("inst");
-        var mods = Directory.CreateDirectory(Path.Combine(dir, "mods")).FullName;
-        var bytes = await TidyBytes();
-        File.WriteAllBytes(Path.Combine(mods, "tidy-inventory-2.0.jar"), bytes);
-        var w = ModsTab(dir);
+        var file = (await ModrinthService.GetProjectVersionsAsync(slug)).First(v => number == null || v.VersionNumber == number).Files.Single();
+        await ModrinthService.DownloadFileAsync(file, Path.Combine(Directory.CreateDirectory(folder).FullName, file.Filename));
+        return file;
+    }
 
+    static void CheckAndApplyUpdates(Window w, string expected)
+    {
         Action(w, "Проверить обновления");
         Ui.Until(() => Box(w).Contains("Обновить сейчас?"));
-        Assert.Contains("tidy-inventory-2.0.jar  →  " + TidyFile, Box(w));
+        Assert.Contains(expected, Box(w));
         Ui.Yes(w);
         Ui.Until(() => Box(w).Contains("Обновлено"));
         Assert.Contains("Обновлено 1 из 1.", Box(w));
         CloseBox(w);
+    }
 
-        Assert.Equal([TidyFile], Directory.GetFiles(mods, "*.jar").Select(Path.GetFileName));
-        Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(mods, TidyFile)));
+    [AvaloniaFact]
+    public async Task OlderCatalogueVersionsAreUpdatedToTheNewestForTheBuild()
+    {
+        var dir = TestSetup.TempDir("inst");
+        var mods = Path.Combine(dir, "mods");
+        await Install(mods, "swift-render", "0.5.8");
+        var w = ModsTab(dir);
+
+        // The update is downloaded with its catalogue hash checked.
+        CheckAndApplyUpdates(w, "swift-render-0.5.8-fabric.jar  →  swift-render-0.6.2-fabric.jar");
+        Assert.Equal(["swift-render-0.6.2-fabric.jar"], Directory.GetFiles(mods, "*.jar").Select(Path.GetFileName));
+        Action(w, "Проверить обновления");
+        Ui.Until(() => Box(w).Contains("Все модов актуальны."));
+        CloseBox(w);
+        w.Close();
+
+        // Resource packs are matched by game version alone: they have no mod loader.
+        var packs = Path.Combine(dir, "resourcepacks");
+        await Install(packs, "clear-view", "1.1");
+        w = ResourcesWindowTests.Open(dir, "Ресурспаки");
+        CheckAndApplyUpdates(w, "clear-view-1.1.zip  →  clear-view-1.2.zip");
+        Assert.Equal(["clear-view-1.2.zip"], Directory.GetFiles(packs, "*.zip").Select(Path.GetFileName));
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task ExportedManifestImportsTheCatalogueFilesBack()
+    {
+        var dir = TestSetup.TempDir("inst");
+        var mods = Path.Combine(dir, "mods");
+        var files = new[] { await Install(mods, "swift-render"), await Install(mods, "tidy-inventory"), await Install(mods, "stone-map") };
+        File.WriteAllText(Path.Combine(mods, "own.jar"), "not in the catalogue");
+        var manifest = Path.Combine(dir, "manifest-mods.json");
+        var w = ModsTab(dir);
+        PickedFile.Answer(w, manifest);
+        Action(w, "Экспорт манифеста");
+        Ui.Until(() => Box(w).Contains("Экспортировано 4"));
+        CloseBox(w);
+        foreach (var jar in Directory.GetFiles(mods, "*.jar")) File.Delete(jar);
+
+        Action(w, "Импорт по манифесту");
+        Ui.Until(() => Box(w).Contains("Импортировано"));
+        Assert.Contains("Импортировано 3 из 4 файл(ов).", Box(w));
+        CloseBox(w);
+
+        foreach (var f in files)
+            Assert.Equal(f.Hashes["sha512"], await HashUtil.ComputeAsync(Path.Combine(mods, f.Filename), "sha512"));
+        Assert.False(File.Exists(Path.Combine(mods, "own.jar")));
         w.Close();
     }
 
@@ -115,6 +163,7 @@ public class ModrinthWindowsTests
         var mods = Path.Combine(dir, "mods");
         Assert.Equal(listed.Sha512, await HashUtil.ComputeAsync(Path.Combine(mods, listed.Filename), "sha512"));
         Assert.Equal(await TidyBytes(), File.ReadAllBytes(Path.Combine(mods, "tidy.jar")));
+        Assert.False(File.Exists(Path.Combine(mods, "bad.jar")));
         w.Close();
     }
 }
@@ -141,6 +190,7 @@ public class PickedFile : DispatchProxy
     protected override object? Invoke(MethodInfo? m, object?[]? args) => m!.Name switch
     {
         "OpenFilePickerAsync" => Task.FromResult<IReadOnlyList<IStorageFile>>([Of<IStorageFile>(_file!)]),
+        "SaveFilePickerAsync" => Task.FromResult<IStorageFile?>(Of<IStorageFile>(_file!)),
         "get_Path" => _file,
         "get_Name" => Path.GetFileName(_file!.LocalPath),
         _ => throw new NotSupportedException(m.Name),

@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.LogicalTree;
@@ -8,7 +9,7 @@ namespace IxteBex.Tests;
 
 public class ResourcesWindowTests
 {
-    static ResourcesWindow Open(string dir, string? tab = null)
+    internal static ResourcesWindow Open(string dir, string? tab = null)
     {
         var w = new ResourcesWindow(dir, "1.21.1", "fabric");
         w.Show();
@@ -51,12 +52,20 @@ public class ResourcesWindowTests
         var dir = TestSetup.TempDir("inst");
         var saves = Path.Combine(dir, "saves");
         Directory.CreateDirectory(Path.Combine(saves, "Мир", "region"));
-        File.WriteAllText(Path.Combine(saves, "Мир", "region", "r.0.0.mca"), "R");
+        File.WriteAllText(Path.Combine(saves, "Мир", "level.dat"), "L");
+        for (int i = 0; i < 12; i++) File.WriteAllText(Path.Combine(saves, "Мир", "region", $"r.{i}.0.mca"), "R");
+        // The bar moves while the files in subfolders are copied, not only at the end.
+        var shown = new List<double>();
+        using var _ = ProgressBar.ValueProperty.Changed.AddClassHandler<ProgressBar>((p, _) =>
+        {
+            if (TopLevel.GetTopLevel(p) is CopyProgressWindow) shown.Add(p.Value / p.Maximum);
+        });
         var w = Open(dir, "Миры");
         Ui.Tap(w, Row(w, "Мир"));
         Action(w, "Скопировать");
         Ui.Until(() => Rows(w).Count() == 2);
-        Assert.Equal("R", File.ReadAllText(Path.Combine(saves, "Мир - copy", "region", "r.0.0.mca")));
+        Assert.Equal("R", File.ReadAllText(Path.Combine(saves, "Мир - copy", "region", "r.11.0.mca")));
+        Assert.Contains(shown, f => f is > 0 and < 1);
 
         Ui.Tap(w, Row(w, "Мир - copy"));
         Action(w, "Переименовать");
