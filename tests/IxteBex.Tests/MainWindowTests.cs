@@ -114,8 +114,8 @@ public class MainWindowTests
     [AvaloniaFact]
     public void SavedSettingsReachSettingsService()
     {
-        var before = SettingsService.Load();
         var w = Open();
+        var before = SettingsService.Load();
         w.FindControl<TextBox>("TxtXmx")!.Text = "3G";
         w.FindControl<TextBox>("TxtJvm")!.Text = "-XX:+UseG1GC";
         w.FindControl<CheckBox>("ChkAutoJoin")!.IsChecked = false;

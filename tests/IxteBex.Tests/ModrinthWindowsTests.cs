@@ -27,13 +27,6 @@ public class ModrinthWindowsTests
     static async Task<byte[]> TidyBytes() =>
         await Http.GetBytesAsync((await ModrinthService.GetVersionAsync("W5q3P5Hf"))!.Files.Single(f => f.Primary).Url);
 
-    static ResourcesWindow ModsTab(string dir)
-    {
-        var w = new ResourcesWindow(dir, "1.21.1", "fabric");
-        w.Show();
-        return w;
-    }
-
     static void Action(Window w, string text) => Ui.Click(Ui.Btn(w.FindControl<StackPanel>("RightActions")!, text));
 
     [AvaloniaFact]
@@ -95,9 +88,8 @@ public class ModrinthWindowsTests
         var dir = TestSetup.TempDir("inst");
         var mods = Path.Combine(dir, "mods");
         await Install(mods, "swift-render", "0.5.8");
-        var w = ModsTab(dir);
+        var w = ResourcesWindowTests.Open(dir);
 
-        // The update is downloaded with its catalogue hash checked.
         CheckAndApplyUpdates(w, "swift-render-0.5.8-fabric.jar  →  swift-render-0.6.2-fabric.jar");
         Assert.Equal(["swift-render-0.6.2-fabric.jar"], Directory.GetFiles(mods, "*.jar").Select(Path.GetFileName));
         Action(w, "Проверить обновления");
@@ -122,7 +114,7 @@ public class ModrinthWindowsTests
         var files = new[] { await Install(mods, "swift-render"), await Install(mods, "tidy-inventory"), await Install(mods, "stone-map") };
         File.WriteAllText(Path.Combine(mods, "own.jar"), "not in the catalogue");
         var manifest = Path.Combine(dir, "manifest-mods.json");
-        var w = ModsTab(dir);
+        var w = ResourcesWindowTests.Open(dir);
         PickedFile.Answer(w, manifest);
         Action(w, "Экспорт манифеста");
         Ui.Until(() => Box(w).Contains("Экспортировано 4"));
@@ -152,7 +144,7 @@ public class ModrinthWindowsTests
             new { filename = listed.Filename, sha512 = listed.Sha512, url = listed.ModrinthUrl },
             new { filename = "tidy.jar", source = "modrinth", version_id = "W5q3P5Hf" },
             new { filename = "bad.jar", sha512 = new string('0', 128), url = listed.ModrinthUrl } } }));
-        var w = ModsTab(dir);
+        var w = ResourcesWindowTests.Open(dir);
 
         PickedFile.Answer(w, manifest);
         Action(w, "Импорт по манифесту");
