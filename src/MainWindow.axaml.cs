@@ -242,8 +242,8 @@ public partial class MainWindow : Window
     {
         var dlg = new LocalInstanceDialog(_settings);
         await dlg.ShowDialog(this);
+        // Установка первым делом сохраняет сборку (SetState «installing»), ошибки показывает окно прогресса.
         if (dlg.Result is not { } li) return;
-        LocalInstanceService.Upsert(li);
         await InstallAsync(li);
     }
 
@@ -316,7 +316,8 @@ public partial class MainWindow : Window
     {
         if (item.Local == null || !await Dialogs.ConfirmAsync(this, "IxteBex", $"Удалить сборку «{item.Name}» вместе с её папкой?"))
             return;
-        LocalInstanceService.Delete(item.Id, deleteFiles: true);
+        try { LocalInstanceService.Delete(item.Id, deleteFiles: true); }
+        catch (Exception ex) { await ShowErrorAsync("Не удалось удалить «" + item.Name + "»", ex); return; }
         GroupsService.ClearAssignment(item.Key);
         FillList();
     }

@@ -196,9 +196,10 @@ public partial class ModrinthSearchWindow : Window
             ResultsPanel.Children.Clear();
             _iconSlots.Clear();
             _installButtons.Clear();
-            // The installed folder depends on the selected type, so it is rescanned on every
-            // reset.
+            // The installed folder depends on the selected type, so it and its index are
+            // rescanned on every reset.
             ReloadInstalledNames();
+            _ = LoadInstalledProjectIdsAsync();
         }
         if (!_hasMore && !reset) return;
         _loading = true;
@@ -427,9 +428,9 @@ public partial class ModrinthSearchWindow : Window
         {
             var subdir = SubdirForType(CurrentProjectType());
             var dir = System.IO.Path.Combine(_instDir, subdir);
+            _installedProjectIds.Clear();
             if (!System.IO.Directory.Exists(dir)) return;
             var snap = await InstalledModsIndex.LoadAsync(dir);
-            _installedProjectIds.Clear();
             foreach (var info in snap.Values)
             {
                 if (!string.IsNullOrEmpty(info.ProjectId)) _installedProjectIds.Add(info.ProjectId);

@@ -67,6 +67,7 @@ public partial class ResourcesWindow : Window
     private string? _lastAnchor;                 // for shift-range selection
     private bool _chkSuppress;                   // suppress checkbox-changed handler during programmatic updates
     private readonly List<ServerEntry> _servers = new();   // current loaded servers (for editing/indices)
+    private bool _serversUnread;                 // servers.dat не прочитался — не сохраняем поверх
 
     /// <summary>
     /// With an empty instance directory, Path.Combine produces relative paths such as "mods". These
@@ -507,7 +508,9 @@ public partial class ResourcesWindow : Window
     {
         LblListTitle.Text = "Серверы";
         _servers.Clear();
-        _servers.AddRange(ServersDat.Load(_instDir));
+        // Если servers.dat не прочитался, правки списка его не перезаписывают.
+        try { _servers.AddRange(ServersDat.Load(_instDir, forWrite: true)); _serversUnread = false; }
+        catch { _serversUnread = true; }
 
         HeaderGrid.ColumnDefinitions = new ColumnDefinitions("40,*,240");
         AddHeader("", 0); AddHeader("Имя", 1); AddHeader("Адрес", 2);
@@ -1065,9 +1068,9 @@ public partial class ResourcesWindow : Window
         // Cancelling the picker returns no files, and the import stops without changes.
         if (files.Count == 0) return;
 
-        var json = await File.ReadAllTextAsync(files[0].Path.LocalPath);
         RemoteManifest? manifest;
-        try { manifest = JsonSerializer.Deserialize<RemoteManifest>(json, Json.CaseInsensitive); }
+        // Файл, который не читается, считается невалидным манифестом, как и битый JSON.
+        try { manifest = JsonSerializer.Deserialize<RemoteManifest>(await File.ReadAllTextAsync(files[0].Path.LocalPath), Json.CaseInsensitive); }
         catch { manifest = null; }
         if (manifest?.Mods == null || manifest.Mods.Count == 0)
         {
@@ -1496,19 +1499,22 @@ public partial class ResourcesWindow : Window
                             throw new Exception("Хеш не совпал после скачивания");
                     }
 
-                    // 2) delete old, then move temp into final place
-                    try { if (File.Exists(oldPath)) File.Delete(oldPath); } catch { }
+                    // 2) move temp into final place, then delete old. An old name that differs
+                    // only in case may be the same file on disk, so that one goes before the move.
+                    if (oldPath != newPath && string.Equals(oldPath, newPath, StringComparison.OrdinalIgnoreCase))
+                        try { if (File.Exists(oldPath)) File.Delete(oldPath); } catch { }
                     // When the new name differs from the old one and a file with the new name
-                    // already exists, that file is removed first. When the names match ignoring
-                    // case, the old file was already deleted just above.
+                    // already exists, that file is removed first.
                     if (!string.Equals(oldPath, newPath, StringComparison.OrdinalIgnoreCase) && File.Exists(newPath))
                     {
                         try { File.Delete(newPath); } catch { }
                     }
                     // The update is downloaded to newPath + ".tmp" and hash-checked before
                     // anything existing is touched. The temp file only replaces the target once
-                    // those steps succeed.
+                    // those steps succeed, and the old file goes only after that.
                     File.Move(tmpPath, newPath, overwrite: true);
+                    if (!string.Equals(oldPath, newPath, StringComparison.OrdinalIgnoreCase))
+                        try { if (File.Exists(oldPath)) File.Delete(oldPath); } catch { }
                     updated++;
                 }
                 catch (Exception ex)
@@ -1543,7 +1549,7 @@ public partial class ResourcesWindow : Window
         return int.TryParse(key.AsSpan(4), out var i) ? i : -1;
     }
 
-    private void SaveServers() => ServersDat.Save(_instDir, _servers);
+    private void SaveServers() { if (!_serversUnread) ServersDat.Save(_instDir, _servers); }
 
     private async void BtnAddServer_Click(object? sender, RoutedEventArgs e)
     {

@@ -91,9 +91,10 @@ public static class GroupsService {
 
     public static string GetGroupId(string key) {
         var cfg = Load();
-        if (cfg.Assignments.TryGetValue(key, out var gid) && cfg.Groups.Any(g => g.Id == gid)) return gid;
+        if (cfg.Assignments.TryGetValue(key, out var gid) && (IsVirtual(gid) || cfg.Groups.Any(g => g.Id == gid))) return gid;
         // A missing assignment, or one pointing at a deleted group, falls back to the default for
-        // the key's kind as built by MakeKey.
+        // the key's kind as built by MakeKey. Virtual groups are never stored, so they stand as
+        // assigned.
         return key.StartsWith("local:", StringComparison.Ordinal) ? LocalDefaultId : ServerDefaultId;
     }
 

@@ -66,7 +66,7 @@ public static class LocalAccounts
             }
             _loaded = true;
 
-            LoadLocked();
+            bool intact = LoadLocked();
 
             // The store is seeded from settings only when it is empty, the name is not the default
             // "Player", and a password is present.
@@ -77,8 +77,9 @@ public static class LocalAccounts
             }
             NormalizeLocked();
             ApplyToSettingsLocked();
-            // Saving right after loading rewrites legacy plaintext passwords in encrypted form.
-            SaveLocked();
+            // Saving right after loading rewrites legacy plaintext passwords in encrypted form. A
+            // store that did not load whole is left as it is, so no account or password is lost.
+            if (intact) SaveLocked();
         }
     }
 
@@ -218,15 +219,17 @@ public static class LocalAccounts
     private static bool IsRealUsername(string name)
         => !string.IsNullOrWhiteSpace(name) && !name.Trim().Equals("Player", StringComparison.OrdinalIgnoreCase);
 
-    private static void LoadLocked()
+    /// <summary>false — файл не прочитался или пароль не расшифровался.</summary>
+    private static bool LoadLocked()
     {
         // State is reset first, so a missing or unreadable file leaves no accounts and no active
         // name.
         Items.Clear();
         _active = null;
+        bool intact = true;
         try
         {
-            if (!File.Exists(StorePath)) return;
+            if (!File.Exists(StorePath)) return true;
             var file = JsonSerializer.Deserialize<LocalAccountsFile>(File.ReadAllText(StorePath),
                 new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
             if (file?.Accounts != null)
@@ -238,11 +241,15 @@ public static class LocalAccounts
                     if (!string.IsNullOrEmpty(a.PasswordEnc))
                     {
                         // A password that cannot be decrypted becomes empty, and the account is
-                        // kept.
+                        // kept together with its encrypted password, which SaveLocked writes back.
                         var plain = SecretStore.Unprotect(a.PasswordEnc);
                         a.Password = plain ?? "";
                         if (plain == null)
+                        {
                             LogService.Warn($"[Accounts] Не удалось расшифровать пароль {a.Username}");
+                            intact = false;
+                            continue;
+                        }
                     }
                     else if (a.LegacyPassword != null)
                     {
@@ -261,7 +268,9 @@ public static class LocalAccounts
         {
             // Errors are logged, not thrown, and accounts added before the failure stay.
             LogService.Warn($"[Accounts] Не удалось прочитать accounts.json: {ex.Message}");
+            return false;
         }
+        return intact;
     }
 
     private static void SaveLocked()
@@ -271,8 +280,9 @@ public static class LocalAccounts
             Directory.CreateDirectory(Constants.LauncherDir);
             foreach (var a in Items)
             {
-                // Every save re-encrypts every password from plaintext.
-                a.PasswordEnc = SecretStore.Protect(a.Password);
+                // Every save re-encrypts every known password from plaintext; one that did not
+                // decrypt keeps its stored form.
+                if (a.Password.Length > 0 || a.PasswordEnc.Length == 0) a.PasswordEnc = SecretStore.Protect(a.Password);
                 a.LegacyPassword = null;
             }
             var file = new LocalAccountsFile { Accounts = Items, Active = _active };

@@ -14,8 +14,11 @@ public static class LocalInstanceService
     /// </summary>
     private static string StorePath => Path.Combine(Constants.LauncherDir, "local-profiles.json");
 
-    /// <summary>Все сборки. Битая запись — пропускается.</summary>
-    public static List<LocalInstance> LoadAll()
+    /// <summary>
+    /// Все сборки. Нечитаемый файл даёт пустой список, а с <paramref name="forWrite"/> — исключение,
+    /// чтобы следующее сохранение не затёрло остальные сборки.
+    /// </summary>
+    public static List<LocalInstance> LoadAll(bool forWrite = false)
     {
         try
         {
@@ -33,6 +36,7 @@ public static class LocalInstanceService
         catch (Exception e)
         {
             LogService.Log("[Local] Не удалось прочитать " + StorePath + ": " + e.Message);
+            if (forWrite) throw;
             return new List<LocalInstance>();
         }
     }
@@ -47,6 +51,7 @@ public static class LocalInstanceService
         catch (Exception e)
         {
             LogService.Log("[Local] Не удалось сохранить " + StorePath + ": " + e.Message);
+            throw;
         }
     }
 
@@ -70,7 +75,7 @@ public static class LocalInstanceService
     {
         // The file is re-read on every call and the matching entry is replaced by the passed
         // object as a whole, so fields changed on disk since it was loaded are overwritten.
-        var list = LoadAll();
+        var list = LoadAll(forWrite: true);
         var idx = list.FindIndex(i => i.Id == instance.Id);
         if (idx >= 0) list[idx] = instance;
         else list.Add(instance);
@@ -80,7 +85,7 @@ public static class LocalInstanceService
     /// <summary>Удаляет сборку из списка. С <paramref name="deleteFiles"/> ещё и папку с файлами.</summary>
     public static void Delete(string id, bool deleteFiles)
     {
-        var list = LoadAll();
+        var list = LoadAll(forWrite: true);
         list.RemoveAll(i => i.Id == id);
         SaveAll(list);
         // Per-build settings are removed even when the folder is kept.
@@ -219,7 +224,8 @@ public static class LocalInstanceService
         // the installer.
         var so = proc.StandardOutput.ReadToEndAsync();
         var se = proc.StandardError.ReadToEndAsync();
-        await proc.WaitForExitAsync(ct);
+        try { await proc.WaitForExitAsync(ct); }
+        catch (OperationCanceledException) { proc.Kill(entireProcessTree: true); throw; }
         if (logger != null)
         {
             foreach (var line in (await so).Split('\n')) logger("[fabric] " + line.TrimEnd());
@@ -289,7 +295,8 @@ public static class LocalInstanceService
         using var proc = Process.Start(psi) ?? throw new Exception("Не удалось запустить NeoForge installer");
         var so = proc.StandardOutput.ReadToEndAsync();
         var se = proc.StandardError.ReadToEndAsync();
-        await proc.WaitForExitAsync(ct);
+        try { await proc.WaitForExitAsync(ct); }
+        catch (OperationCanceledException) { proc.Kill(entireProcessTree: true); throw; }
         if (logger != null)
         {
             foreach (var line in (await so).Split('\n')) logger("[nf] " + line.TrimEnd());

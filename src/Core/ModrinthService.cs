@@ -84,25 +84,29 @@ public static class ModrinthService
     public static async Task<Dictionary<string, ModrinthVersion>> GetVersionsByHashesAsync(
         IReadOnlyList<string> hashes, CancellationToken ct = default)
     {
-        // Duplicates are collapsed and at most 100 distinct hashes are sent. Hashes past that
-        // limit never appear in the result. An empty list returns without a request.
-        var uniqueHashes = hashes.Distinct().Take(100).ToList();
+        // Duplicates are collapsed and the distinct hashes are sent in batches of 100. An empty
+        // list returns without a request.
+        var uniqueHashes = hashes.Distinct().ToList();
         if (uniqueHashes.Count == 0) return new Dictionary<string, ModrinthVersion>();
 
-        var reqObj = new { hashes = uniqueHashes, algorithm = "sha512" };
-        string body = JsonSerializer.Serialize(reqObj);
-        string resp = await Http.PostJsonAsync($"{BaseUrl}/version_files", body, ct);
-
-        using var doc = JsonDocument.Parse(resp);
         // Lookups by hash ignore case. The JSON lookup below uses the hashes exactly as they were
         // sent.
         var result = new Dictionary<string, ModrinthVersion>(StringComparer.OrdinalIgnoreCase);
-        foreach (string hash in uniqueHashes)
+        for (int i = 0; i < uniqueHashes.Count; i += 100)
         {
-            if (doc.RootElement.TryGetProperty(hash, out var vEl))
+            var batch = uniqueHashes.Skip(i).Take(100).ToList();
+            var reqObj = new { hashes = batch, algorithm = "sha512" };
+            string body = JsonSerializer.Serialize(reqObj);
+            string resp = await Http.PostJsonAsync($"{BaseUrl}/version_files", body, ct);
+
+            using var doc = JsonDocument.Parse(resp);
+            foreach (string hash in batch)
             {
-                var ver = JsonSerializer.Deserialize<ModrinthVersion>(vEl.GetRawText(), Json.CaseInsensitive);
-                if (ver != null) result[hash] = ver;
+                if (doc.RootElement.TryGetProperty(hash, out var vEl))
+                {
+                    var ver = JsonSerializer.Deserialize<ModrinthVersion>(vEl.GetRawText(), Json.CaseInsensitive);
+                    if (ver != null) result[hash] = ver;
+                }
             }
         }
         return result;
@@ -142,13 +146,19 @@ public static class ModrinthService
         // Only files whose name differs from the newest version's file get an entry. Unknown
         // hashes and up-to-date files are absent.
         var result = new Dictionary<string, ModrinthVersion?>();
-        var hashes = fileHashes.Values.Distinct().Take(100).ToList();
+        var hashes = fileHashes.Values.Distinct().ToList();
         if (hashes.Count == 0) return result;
-        var req = new Dictionary<string, object> { ["hashes"] = hashes, ["algorithm"] = "sha512" };
-        if (!string.IsNullOrEmpty(gameVersion)) req["game_versions"] = new[] { gameVersion };
-        if (!string.IsNullOrEmpty(loader)) req["loaders"] = new[] { loader };
-        string resp = await Http.PostJsonAsync($"{BaseUrl}/version_files/update", JsonSerializer.Serialize(req), ct);
-        var versionsByHash = JsonSerializer.Deserialize<Dictionary<string, ModrinthVersion>>(resp, Json.CaseInsensitive) ?? new();
+        // The hashes go in batches of 100, like GetVersionsByHashesAsync.
+        var versionsByHash = new Dictionary<string, ModrinthVersion>();
+        for (int i = 0; i < hashes.Count; i += 100)
+        {
+            var req = new Dictionary<string, object> { ["hashes"] = hashes.Skip(i).Take(100).ToList(), ["algorithm"] = "sha512" };
+            if (!string.IsNullOrEmpty(gameVersion)) req["game_versions"] = new[] { gameVersion };
+            if (!string.IsNullOrEmpty(loader)) req["loaders"] = new[] { loader };
+            string resp = await Http.PostJsonAsync($"{BaseUrl}/version_files/update", JsonSerializer.Serialize(req), ct);
+            foreach (var (hash, ver) in JsonSerializer.Deserialize<Dictionary<string, ModrinthVersion>>(resp, Json.CaseInsensitive) ?? new())
+                versionsByHash[hash] = ver;
+        }
         foreach (var (filePath, hash) in fileHashes)
         {
             if (!versionsByHash.TryGetValue(hash, out var ver)) continue;

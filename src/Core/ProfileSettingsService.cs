@@ -26,6 +26,8 @@ public static class ProfileSettingsService
     {
         [JsonPropertyName("profiles")]
         public Dictionary<string, ProfileJvmSettings> Profiles { get; set; } = new(StringComparer.OrdinalIgnoreCase);
+        /// <summary>Файл есть, но не прочитался: такое хранилище не пишется поверх него.</summary>
+        [JsonIgnore] public bool Unread { get; init; }
     }
 
     private static string FilePath => Path.Combine(Constants.LauncherDir, "profile-settings.json");
@@ -41,8 +43,8 @@ public static class ProfileSettingsService
     {
         try
         {
-            // A missing file, or any read or parse failure, yields an empty store, and the next
-            // Save writes over it.
+            // A missing file, or any read or parse failure, yields an empty store. After a failure
+            // it is marked Unread, and Save leaves the file alone.
             if (!File.Exists(FilePath)) return new Store();
             var s = JsonSerializer.Deserialize<Store>(File.ReadAllText(FilePath), Json.CaseInsensitive);
             if (s == null) return new Store();
@@ -53,12 +55,13 @@ public static class ProfileSettingsService
         catch (Exception e)
         {
             LogService.Log("[ProfileSettings] Не удалось прочитать " + FilePath + ": " + e.Message);
-            return new Store();
+            return new Store { Unread = true };
         }
     }
 
     private static void Save(Store store)
     {
+        if (store.Unread) return;
         try
         {
             Directory.CreateDirectory(Constants.LauncherDir);

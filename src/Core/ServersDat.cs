@@ -17,11 +17,11 @@ public static class ServersDat
 {
     private const string ListName = "servers";
 
-    public static List<ServerEntry> Load(string instanceDir)
+    public static List<ServerEntry> Load(string instanceDir, bool forWrite = false)
     {
         string path = Path.Combine(instanceDir, "servers.dat");
-        // A missing or unreadable file gives an empty list, and a later Save from EnsureEntry
-        // replaces that file.
+        // A missing or unreadable file gives an empty list. With forWrite an unreadable one
+        // throws instead, so the caller does not save a list that would replace the user's.
         if (!File.Exists(path)) return new List<ServerEntry>();
         try
         {
@@ -46,6 +46,7 @@ public static class ServersDat
         catch (Exception e)
         {
             LogService.Log($"[ServersDat] Не удалось прочитать {path}: {e.Message}");
+            if (forWrite) throw;
             return new List<ServerEntry>();
         }
     }
@@ -80,7 +81,9 @@ public static class ServersDat
     public static bool EnsureEntry(string instanceDir, string name, string ip)
     {
         if (string.IsNullOrWhiteSpace(ip)) return false;
-        var servers = Load(instanceDir);
+        List<ServerEntry> servers;
+        // An unreadable servers.dat is left as it is, and no entry is added.
+        try { servers = Load(instanceDir, forWrite: true); } catch { return false; }
         // Entries are matched by address ignoring case. The name is compared exactly, so a rename
         // that only changes case is still saved.
         var existing = servers.FirstOrDefault(s => string.Equals(s.Ip, ip, StringComparison.OrdinalIgnoreCase));

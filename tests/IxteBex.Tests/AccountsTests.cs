@@ -48,4 +48,23 @@ public class AccountsTests : IDisposable
         Assert.Equal("user3", LocalAccounts.ActiveUsername);
         Assert.Equal(5, OnDisk(out _).Accounts.Count);
     }
+
+    /// <summary>The store is read once a run; the test reads it again as the next start would.</summary>
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void StoreThatDoesNotLoadWholeIsNotWrittenOver()
+    {
+        var path = Path.Combine(Constants.LauncherDir, "accounts.json");
+        var loaded = typeof(LocalAccounts).GetField("_loaded", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+        File.WriteAllText(path, "{\"accounts\": [");
+        loaded.SetValue(null, false);
+        LocalAccounts.Initialize(SettingsService.Load());
+        Assert.Equal("{\"accounts\": [", File.ReadAllText(path));
+
+        // A password that does not decrypt keeps its stored form, also when another account is saved.
+        File.WriteAllText(path, "{\"accounts\": [{\"username\": \"Carol\", \"password_enc\": \"enc1:AAAA\"}]}");
+        loaded.SetValue(null, false);
+        LocalAccounts.Initialize(SettingsService.Load());
+        LocalAccounts.AddOrUpdate("Dave", "dave-secret");
+        Assert.Equal("enc1:AAAA", OnDisk(out _).Accounts.Single(a => a.Username == "Carol").PasswordEnc);
+    }
 }

@@ -63,6 +63,11 @@ public class GroupsTests
         Select(d, "Renamed " + n);
         Ui.Click(d.FindControl<Button>("BtnDelete")!);
         Assert.Equal(GroupsService.LocalDefaultId, GroupsService.GetGroupId(key));
+
+        // A server item moved into the personal section stays there.
+        var server = GroupsService.MakeKey("server", "srv-" + n);
+        GroupsService.Assign(server, GroupsService.LocalDefaultId);
+        Assert.Equal(GroupsService.LocalDefaultId, GroupsService.GetGroupId(server));
     }
 
     [Avalonia.Headless.XUnit.AvaloniaFact]

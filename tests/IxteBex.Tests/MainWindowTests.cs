@@ -108,6 +108,21 @@ public class MainWindowTests
         Assert.Equal("installed", built.InstallState);
         Assert.NotNull(LocalInstanceService.FindVersionJson(built));
         Assert.Equal("Личные", GroupOf(w, name));
+
+        // A store that does not read is not written over: the next build fails, and says so.
+        var store = Path.Combine(Constants.LauncherDir, "local-profiles.json");
+        File.AppendAllText(store, "x");
+        var damaged = File.ReadAllText(store);
+        creating = w.CreateBuildAsync();
+        dlg = Dialog<LocalInstanceDialog>(w);
+        Wait(() => dlg.FindControl<ComboBox>("CmbMc")!.IsEnabled);
+        dlg.FindControl<TextBox>("TxtName")!.Text = name + " 2";
+        Ui.Click(dlg.FindControl<Button>("BtnCreate")!);
+        Wait(() => ModrinthWindowsTests.Box(w).Contains("Не удалось установить") || creating.IsCompleted);
+        Assert.Equal(damaged, File.ReadAllText(store));
+        File.WriteAllText(store, damaged[..^1]);
+        ModrinthWindowsTests.CloseBox(w);
+        Done(creating);
         w.Close();
     }
 

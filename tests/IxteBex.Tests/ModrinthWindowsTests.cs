@@ -15,10 +15,10 @@ public class ModrinthWindowsTests
     const string TidyFile = "tidy-inventory-2.1.0-fabric.jar";
 
     /// <summary>The text of the message box the window has open, or "" when none is.</summary>
-    static string Box(Window owner) => owner.OwnedWindows.LastOrDefault() is { } b
+    internal static string Box(Window owner) => owner.OwnedWindows.LastOrDefault() is { } b
         ? string.Join("\n", b.GetVisualDescendants().OfType<TextBox>().Select(t => t.Text)) : "";
 
-    static void CloseBox(Window owner)
+    internal static void CloseBox(Window owner)
     {
         var box = owner.OwnedWindows.Last();
         Ui.Tap(box, box.GetVisualDescendants().OfType<Button>().First(b => b.IsVisible && b.Content is string));
@@ -87,7 +87,11 @@ public class ModrinthWindowsTests
     {
         var dir = TestSetup.TempDir("inst");
         var mods = Path.Combine(dir, "mods");
-        await Install(mods, "swift-render", "0.5.8");
+        var old = await Install(mods, "swift-render", "0.5.8");
+        // Files past the first hundred are checked too.
+        var many = Enumerable.Range(0, 100).ToDictionary(i => $"other-{i}.jar", i => i.ToString("x128"));
+        many[old.Filename] = old.Hashes["sha512"];
+        Assert.Contains(old.Filename, (await ModrinthService.CheckUpdatesAsync(many, "1.21.1", "fabric")).Keys);
         var w = ResourcesWindowTests.Open(dir);
 
         CheckAndApplyUpdates(w, "swift-render-0.5.8-fabric.jar  →  swift-render-0.6.2-fabric.jar");
@@ -145,6 +149,10 @@ public class ModrinthWindowsTests
             new { filename = "tidy.jar", source = "modrinth", version_id = "W5q3P5Hf" },
             new { filename = "bad.jar", sha512 = new string('0', 128), url = listed.ModrinthUrl } } }));
         var w = ResourcesWindowTests.Open(dir);
+        PickedFile.Answer(w, manifest + ".gone");
+        Action(w, "Импорт по манифесту");
+        Ui.Until(() => Box(w).Contains("Манифест пуст или невалиден."));
+        CloseBox(w);
 
         PickedFile.Answer(w, manifest);
         Action(w, "Импорт по манифесту");

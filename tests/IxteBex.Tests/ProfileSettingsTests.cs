@@ -38,5 +38,13 @@ public class ProfileSettingsTests
             Ui.Tap(w, w.FindControl<CheckBox>("ChkCustom")!);
         });
         Assert.Equal((false, global.Xms, global.Xmx, global.ExtraJvmArgs), ProfileSettingsService.Resolve(key, global));
+
+        // A settings file that does not read is left as it is, with every other build's settings.
+        var file = Path.Combine(Constants.LauncherDir, "profile-settings.json");
+        File.AppendAllText(file, "x");
+        var damaged = File.ReadAllText(file);
+        Edit(key, w => Ui.Tap(w, w.FindControl<CheckBox>("ChkCustom")!));
+        Assert.Equal(damaged, File.ReadAllText(file));
+        File.WriteAllText(file, damaged[..^1]);
     }
 }

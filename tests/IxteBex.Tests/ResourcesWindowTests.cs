@@ -116,6 +116,13 @@ public class ResourcesWindowTests
         Assert.False(ServersDat.EnsureEntry(dir, "Наш", "PLAY.example"));
         Assert.True(ServersDat.EnsureEntry(dir, "Новый", "play.example"));
         Assert.Equal([("Новый", "play.example"), ("Old", "old.example")], ServersDat.Load(dir).Select(s => (s.Name, s.Ip)));
+
+        // A servers.dat that does not read is left as it is.
+        var dat = Path.Combine(dir, "servers.dat");
+        var damaged = File.ReadAllBytes(dat)[..20];
+        File.WriteAllBytes(dat, damaged);
+        Assert.False(ServersDat.EnsureEntry(dir, "Наш", "other.example"));
+        Assert.Equal(damaged, File.ReadAllBytes(dat));
     }
 
     /// <summary>A build's folder (LocalInstance.Dir) is named by its id, so a second build of the same name must get another.</summary>
