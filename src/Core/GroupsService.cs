@@ -15,6 +15,7 @@ public static class GroupsService {
     public const string LocalDefaultId = "__local";
 
     static GroupsConfig? _cache;
+    static bool _unread; // groups.json есть, но не прочитался — Save его не перезаписывает
     static string PathFile => Path.Combine(Constants.LauncherDir, "groups.json");
 
     public static string MakeKey(string kind, string id) => kind + ":" + id;
@@ -23,13 +24,15 @@ public static class GroupsService {
         if (_cache is not null) return _cache;
         try {
             // A file holding JSON null gives a fresh config. Any read or parse error gives an
-            // empty one too, and the next Save writes it over the file.
+            // empty one too, which Save then does not write over the file.
+            _unread = false;
             _cache = File.Exists(PathFile)
                 ? JsonSerializer.Deserialize<GroupsConfig>(File.ReadAllText(PathFile), Json.Indented) ?? new GroupsConfig()
                 : new GroupsConfig();
         } catch (Exception ex) {
             LogService.Log($"[Groups] Не удалось прочитать {PathFile}: {ex.Message}");
             _cache = new GroupsConfig();
+            _unread = true;
         }
         // Explicit nulls in the JSON would otherwise break the indexers and TryGetValue calls
         // further down.
@@ -68,7 +71,7 @@ public static class GroupsService {
         || (Get(groupId!) is GroupDefinition g && g.ParentId is null);
 
     public static void Save() {
-        if (_cache is null) return;
+        if (_cache is null || _unread) return;
         try {
             Directory.CreateDirectory(Constants.LauncherDir);
             File.WriteAllText(PathFile, JsonSerializer.Serialize(_cache, Json.Indented));

@@ -68,6 +68,17 @@ public class GroupsTests
         var server = GroupsService.MakeKey("server", "srv-" + n);
         GroupsService.Assign(server, GroupsService.LocalDefaultId);
         Assert.Equal(GroupsService.LocalDefaultId, GroupsService.GetGroupId(server));
+
+        // A groups file that does not read is left as it is (it is read once a run; the test reads it again).
+        var path = Path.Combine(Constants.LauncherDir, "groups.json");
+        var cache = typeof(GroupsService).GetField("_cache", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+        File.AppendAllText(path, "x");
+        var damaged = File.ReadAllText(path);
+        cache.SetValue(null, null);
+        GroupsService.Assign(key, GroupsService.ServerDefaultId);
+        Assert.Equal(damaged, File.ReadAllText(path));
+        File.WriteAllText(path, damaged[..^1]);
+        cache.SetValue(null, null);
     }
 
     [Avalonia.Headless.XUnit.AvaloniaFact]
