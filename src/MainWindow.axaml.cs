@@ -242,8 +242,8 @@ public partial class MainWindow : Window
     {
         var dlg = new LocalInstanceDialog(_settings);
         await dlg.ShowDialog(this);
-        // Установка первым делом сохраняет сборку (SetState «installing»), ошибки показывает окно прогресса.
         if (dlg.Result is not { } li) return;
+        // Установка первым делом сохраняет сборку (SetState «installing»), ошибки показывает окно прогресса.
         await InstallAsync(li);
     }
 
