@@ -44,7 +44,7 @@ public partial class ModrinthSearchWindow : Window
 
     // Нормализованные имена файлов уже установленных модов (для «скрыть установленные»).
     private HashSet<string> _installedNormalized = new(StringComparer.OrdinalIgnoreCase);
-    // project_id установленных модов (из installed-mods-index.json) — точная привязка.
+    // project_id установленных модов (из .ixtebex_mods_index.json) — точная привязка.
     private HashSet<string> _installedProjectIds = new(StringComparer.OrdinalIgnoreCase);
 
     // ProjectId -> Image (для подгрузки иконок в фоне).
@@ -419,7 +419,7 @@ public partial class ModrinthSearchWindow : Window
     }
 
     /// <summary>
-    /// Подтягивает project_id установленных из индекса installed-mods-index.json в папке выбранного типа.
+    /// Подтягивает project_id установленных из индекса .ixtebex_mods_index.json в папке выбранного типа.
     /// Это точный признак «установлен». Не блокирует UI: пересчёт фильтра выполняется по завершении.
     /// </summary>
     private async Task LoadInstalledProjectIdsAsync()

@@ -26,10 +26,10 @@ namespace IxteBex
             _global = SettingsService.Load();
 
             LblTitle.Text = displayName;
-            var hasMods = !string.IsNullOrWhiteSpace(_global.ExtraJvmArgs);
+            var hasGlobalArgs = !string.IsNullOrWhiteSpace(_global.ExtraJvmArgs);
             LblGlobal.Text = $"Если галочка снята — используются глобальные настройки: " +
                              $"Xms {_global.Xms}, Xmx {_global.Xmx}" +
-                             (hasMods ? " + глобальные JVM-аргументы." : ".");
+                             (hasGlobalArgs ? " + глобальные JVM-аргументы." : ".");
 
             var saved = ProfileSettingsService.Get(key);
             // A saved entry decides the checkbox; with none saved, passing a legacy instance turns

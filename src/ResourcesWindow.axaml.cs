@@ -39,7 +39,7 @@ public partial class ResourcesWindow : Window
         /// Key is unique per row within a tab and drives selection, shift ranges and the file path
         /// of actions. RealName is what the installed-mods index uses.
         /// </summary>
-        public string Key = "";          // filename for files (with extension, without .disabled), or session key for syntetic rows
+        public string Key = "";          // filename for files (with extension, without .disabled), or session key for synthetic rows
         public string RealName = "";     // actual filename on disk (may be .disabled)
         public string FilePath = "";     // full path
         public string DisplayName = "";

@@ -258,12 +258,12 @@ public static class LocalInstanceService
         {
             nfVersion = await NeoForgeService.LatestReleaseAsync(prefix, ct);
         }
-        catch (Exception ex1)
+        catch (Exception ex)
         {
             // Only the message of the inner exception is carried over.
             throw new Exception(
                 $"NeoForge: не удалось получить версию с префиксом {prefix}.\n" +
-                $"Ни один источник не ответил: {ex1.Message}");
+                $"Ни один источник не ответил: {ex.Message}");
         }
 
         // Скачиваем официальный NeoForge installer с Maven NeoForged

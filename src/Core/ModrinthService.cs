@@ -159,15 +159,15 @@ public static class ModrinthService
             foreach (var (hash, ver) in JsonSerializer.Deserialize<Dictionary<string, ModrinthVersion>>(resp, Json.CaseInsensitive) ?? new())
                 versionsByHash[hash] = ver;
         }
-        foreach (var (filePath, hash) in fileHashes)
+        foreach (var (fileName, hash) in fileHashes)
         {
             if (!versionsByHash.TryGetValue(hash, out var ver)) continue;
             // The file flagged as primary is preferred. A version with no files yields null and is
             // skipped.
             var primary = ver.Files.FirstOrDefault(f => f.Primary) ?? ver.Files.FirstOrDefault();
             // Другое имя файла = самая свежая подходящая версия проекта не та, что на диске.
-            if (primary != null && !string.Equals(primary.Filename, filePath, StringComparison.OrdinalIgnoreCase))
-                result[filePath] = ver;
+            if (primary != null && !string.Equals(primary.Filename, fileName, StringComparison.OrdinalIgnoreCase))
+                result[fileName] = ver;
         }
         return result;
     }

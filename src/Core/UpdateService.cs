@@ -223,10 +223,10 @@ namespace IxteBex.Core
                         try
                         {
                             var mode = e.Mode; // Unix-биты прав из заголовка tar
-                            var fi = File.GetUnixFileMode(target);
+                            var current = File.GetUnixFileMode(target);
                             const UnixFileMode exe = UnixFileMode.UserExecute | UnixFileMode.GroupExecute | UnixFileMode.OtherExecute;
                             if ((mode & UnixFileMode.UserExecute) != 0)
-                                File.SetUnixFileMode(target, fi | exe);
+                                File.SetUnixFileMode(target, current | exe);
                         }
                         catch { }
                     }
