@@ -85,8 +85,8 @@ public partial class GroupPickerDialog : Window
         CmbParent.Items.Add(new ParentEntry(null, "— верхний уровень —"));
 
         // Подразделы: можно вложить и в собственный, и в системный.
-        CmbParent.Items.Add(new ParentEntry("__server", "Подраздел «Серверные»"));
-        CmbParent.Items.Add(new ParentEntry("__local", "Подраздел «Личные»"));
+        CmbParent.Items.Add(new ParentEntry(GroupsService.ServerDefaultId, "Подраздел «Серверные»"));
+        CmbParent.Items.Add(new ParentEntry(GroupsService.LocalDefaultId, "Подраздел «Личные»"));
 
         // Only root-level groups are offered as parents. A null Id in the first entry means a new
         // group goes to the top level.

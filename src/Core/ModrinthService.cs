@@ -72,7 +72,7 @@ public static class ModrinthService
         {
             // Any failure, including cancellation or a missing version, ends in null rather than
             // an exception.
-            return JsonSerializer.Deserialize<ModrinthVersion>(await Http.GetStringAsync($"https://api.modrinth.com/v2/version/{versionId}", ct), Json.CaseInsensitive);
+            return JsonSerializer.Deserialize<ModrinthVersion>(await Http.GetStringAsync($"{BaseUrl}/version/{versionId}", ct), Json.CaseInsensitive);
         }
         catch
         {

@@ -44,7 +44,7 @@ public static class Nbt
     private const byte TAG_ByteArray = 7;
     private const byte TAG_String = 8;
     private const byte TAG_List = 9;
-    private const byte TAG_Compound = 10;
+    internal const byte TAG_Compound = 10;
     private const byte TAG_IntArray = 11;
     private const byte TAG_LongArray = 12;
 

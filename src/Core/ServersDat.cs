@@ -54,8 +54,7 @@ public static class ServersDat
     public static void Save(string instanceDir, IReadOnlyList<ServerEntry> servers)
     {
         string path = Path.Combine(instanceDir, "servers.dat");
-        // 10 is the NBT compound tag type, matching the compounds added below.
-        var list = new NbtList { ElementType = 10 };
+        var list = new NbtList { ElementType = Nbt.TAG_Compound };
         foreach (var s in servers)
         {
             var c = new NbtCompound();
