@@ -102,10 +102,10 @@ public partial class LocalInstanceDialog : Window
         if (string.IsNullOrWhiteSpace(xms)) xms = "1G";
         if (string.IsNullOrWhiteSpace(xmx)) xmx = "4G";
 
-        var id = LocalInstanceService.MakeId(name);
-        var li = new LocalInstance
+        // Result is set only here, so it is null after Cancel or Close.
+        Result = new LocalInstance
         {
-            Id = id,
+            Id = LocalInstanceService.MakeId(name),
             DisplayName = name,
             Mc = mc,
             Loader = loader,
@@ -115,8 +115,6 @@ public partial class LocalInstanceDialog : Window
             CreatedAt = DateTime.UtcNow.ToString("o"),
             InstallState = "not_installed"
         };
-        // Result is set only here, so it is null after Cancel or Close.
-        Result = li;
         Close();
     }
 }

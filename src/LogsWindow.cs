@@ -66,8 +66,8 @@ public partial class LogsWindow : Window
         {
             var lines = content.Split('\n');
             var query = levelIndex == 1
-                ? Enumerable.Where(lines, l => l.Contains("[WARN ")  || l.Contains("[ERROR]"))
-                : Enumerable.Where(lines, l => l.Contains("[ERROR]"));
+                ? lines.Where(l => l.Contains("[WARN ")  || l.Contains("[ERROR]"))
+                : lines.Where(l => l.Contains("[ERROR]"));
             content = string.Join("\n", query);
         }
 

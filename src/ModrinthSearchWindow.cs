@@ -96,7 +96,7 @@ public partial class ModrinthSearchWindow : Window
         CmbType.SelectedIndex = idx;
 
         // Среда: любая / только клиент / только сервер.
-        CmbSide.Items.Add(new ComboBoxItem{Content = "Любая", Tag = (string?)null});
+        CmbSide.Items.Add(new ComboBoxItem{Content = "Любая", Tag = null});
         CmbSide.Items.Add(new ComboBoxItem{Content = "Только клиент", Tag = "client"});
         CmbSide.Items.Add(new ComboBoxItem{Content = "Только сервер", Tag = "server"});
         CmbSide.SelectedIndex = 0;
@@ -112,7 +112,7 @@ public partial class ModrinthSearchWindow : Window
             var chk = new CheckBox
             {
                 Content = l,
-                Margin = new Avalonia.Thickness(0, 0, 12, 4),
+                Margin = new Thickness(0, 0, 12, 4),
                 Tag = l,
             };
             if (!string.IsNullOrEmpty(_defaultLoader) &&
@@ -128,7 +128,7 @@ public partial class ModrinthSearchWindow : Window
             var chk = new CheckBox
             {
                 Content = c,
-                Margin = new Avalonia.Thickness(0, 0, 12, 4),
+                Margin = new Thickness(0, 0, 12, 4),
                 Tag = c,
             };
             CategoriesPanel.Children.Add(chk);
@@ -282,21 +282,21 @@ public partial class ModrinthSearchWindow : Window
 
     private void AddResultRow(ModrinthHit hit)
     {
-        var grid = new Avalonia.Controls.Grid { ColumnDefinitions = new ColumnDefinitions("48,*,Auto") };
+        var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("48,*,Auto") };
 
         // Иконка 48x48 с закруглениями.
-        var icon = new Image { Stretch = Avalonia.Media.Stretch.UniformToFill };
+        var icon = new Image { Stretch = Stretch.UniformToFill };
         var iconBorder = new Border
         {
             Width = 48,
             Height = 48,
-            CornerRadius = new Avalonia.CornerRadius(6),
+            CornerRadius = new CornerRadius(6),
             ClipToBounds = true,
             Background = Brush("Card"),
-            VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center,
             Child = icon,
         };
-        Avalonia.Controls.Grid.SetColumn(iconBorder, 0);
+        Grid.SetColumn(iconBorder, 0);
         grid.Children.Add(iconBorder);
         // Keyed by ProjectId. If a project shows up on two pages, the later row replaces the
         // earlier one here, so only that row gets its icon and button updated by key.
@@ -311,18 +311,18 @@ public partial class ModrinthSearchWindow : Window
         }
 
         // Текст и описание.
-        var infoStack = new StackPanel { VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0) };
+        var infoStack = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0) };
         infoStack.Children.Add(new TextBlock
         {
             Text = hit.Title,
             FontSize = 14,
-            FontWeight = Avalonia.Media.FontWeight.SemiBold,
+            FontWeight = FontWeight.SemiBold,
         });
         infoStack.Children.Add(new TextBlock
         {
             Text = hit.Description,
             Classes = { "subtext" },
-            TextWrapping = Avalonia.Media.TextWrapping.Wrap,
+            TextWrapping = TextWrapping.Wrap,
             MaxHeight = 36,
         });
         var meta = $"Автор: {hit.Author}  ·  Загрузок: {hit.Downloads:N0}";
@@ -335,7 +335,7 @@ public partial class ModrinthSearchWindow : Window
             FontSize = 11,
             Margin = new Thickness(0, 4, 0, 0),
         });
-        Avalonia.Controls.Grid.SetColumn(infoStack, 1);
+        Grid.SetColumn(infoStack, 1);
         grid.Children.Add(infoStack);
 
         // Кнопка установки.
@@ -343,11 +343,11 @@ public partial class ModrinthSearchWindow : Window
         {
             Content = "Установить",
             Classes = { "primary" },
-            VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center,
             Tag = hit,
         };
         installBtn.Click += BtnInstall_Click;
-        Avalonia.Controls.Grid.SetColumn(installBtn, 2);
+        Grid.SetColumn(installBtn, 2);
         grid.Children.Add(installBtn);
         _installButtons[hit.ProjectId] = installBtn;
 
@@ -385,14 +385,14 @@ public partial class ModrinthSearchWindow : Window
         try
         {
             var subdir = SubdirForType(CurrentProjectType());
-            var dir = System.IO.Path.Combine(_instDir, subdir);
-            if (!System.IO.Directory.Exists(dir))
+            var dir = Path.Combine(_instDir, subdir);
+            if (!Directory.Exists(dir))
             {
                 LogService.Log("[Modrinth] ReloadInstalledNames: папки нет " + dir);
                 return;
             }
             var count = 0;
-            foreach (var fi in new System.IO.DirectoryInfo(dir).EnumerateFiles())
+            foreach (var fi in new DirectoryInfo(dir).EnumerateFiles())
             {
                 var name = fi.Name;
                 // ".disabled" is stripped before the extension, so a turned-off file still counts.
@@ -427,9 +427,9 @@ public partial class ModrinthSearchWindow : Window
         try
         {
             var subdir = SubdirForType(CurrentProjectType());
-            var dir = System.IO.Path.Combine(_instDir, subdir);
+            var dir = Path.Combine(_instDir, subdir);
             _installedProjectIds.Clear();
-            if (!System.IO.Directory.Exists(dir)) return;
+            if (!Directory.Exists(dir)) return;
             var snap = await InstalledModsIndex.LoadAsync(dir);
             foreach (var info in snap.Values)
             {
@@ -547,18 +547,18 @@ public partial class ModrinthSearchWindow : Window
             var file = version.Files.FirstOrDefault(f => f.Primary) ?? version.Files.First();
 
             var subdir = SubdirForType(type);
-            var destDir = System.IO.Path.Combine(_instDir, subdir);
+            var destDir = Path.Combine(_instDir, subdir);
             Directory.CreateDirectory(destDir);
-            var destRoot = System.IO.Path.GetFullPath(destDir);
-            var destPath = System.IO.Path.GetFullPath(System.IO.Path.Combine(destRoot, file.Filename));
-            var relPath = System.IO.Path.GetRelativePath(destRoot, destPath);
+            var destRoot = Path.GetFullPath(destDir);
+            var destPath = Path.GetFullPath(Path.Combine(destRoot, file.Filename));
+            var relPath = Path.GetRelativePath(destRoot, destPath);
             // The file name comes from the version data, so it is resolved against destRoot and
             // rejected when it points at the folder itself, anywhere above it, or onto another
             // root. Only names that stay inside destDir reach the download.
             if (relPath == "." || relPath == ".." ||
-                relPath.StartsWith(".." + System.IO.Path.DirectorySeparatorChar, StringComparison.Ordinal) ||
-                relPath.StartsWith(".." + System.IO.Path.AltDirectorySeparatorChar, StringComparison.Ordinal) ||
-                System.IO.Path.IsPathRooted(relPath))
+                relPath.StartsWith(".." + Path.DirectorySeparatorChar, StringComparison.Ordinal) ||
+                relPath.StartsWith(".." + Path.AltDirectorySeparatorChar, StringComparison.Ordinal) ||
+                Path.IsPathRooted(relPath))
             {
                 throw new InvalidOperationException("Недопустимое имя файла: " + file.Filename);
             }
@@ -567,7 +567,7 @@ public partial class ModrinthSearchWindow : Window
             // Пишем в индекс — чтобы установленный файл точно привязывался к project_id.
             try
             {
-                var fi = new System.IO.FileInfo(destPath);
+                var fi = new FileInfo(destPath);
                 // The sha512 reported by the service is preferred. The downloaded file is hashed
                 // only when that hash is missing.
                 var sha512 = file.Hashes.TryGetValue("sha512", out var h) ? h : await HashUtil.ComputeAsync(destPath, "sha512");

@@ -48,9 +48,8 @@ namespace IxteBex
             // If memory info fails, the hint is left blank instead of failing the dialog.
             try
             {
-                var gi = GC.GetGCMemoryInfo();
                 // Bytes to GiB: 17179869184 becomes 16.0.
-                var totalGb = gi.TotalAvailableMemoryBytes / 1024d / 1024d / 1024d;
+                var totalGb = GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / 1024d / 1024d / 1024d;
                 LblRamHint.Text = $"ОЗУ: {totalGb:F1} ГБ · рекомендуется Xmx {SettingsService.RecommendedXmx()}";
             }
             catch

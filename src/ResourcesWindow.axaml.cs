@@ -116,7 +116,7 @@ public partial class ResourcesWindow : Window
         var icon = new Avalonia.Controls.Shapes.Path { Data = Icons.Get(iconKey) };
         Grid.SetColumn(icon, 0);
         panel.Children.Add(icon);
-        var text = new TextBlock { Text = label, FontSize = 13, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0) };
+        var text = new TextBlock { Text = label, FontSize = 13, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0) };
         Grid.SetColumn(text, 1);
         panel.Children.Add(text);
 
@@ -229,15 +229,15 @@ public partial class ResourcesWindow : Window
         Grid.SetColumn(iconBorder, 0);
         g.Children.Add(iconBorder);
 
-        var nameTb = new TextBlock { Text = r.DisplayName, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(8, 0, 0, 0) };
+        var nameTb = new TextBlock { Text = r.DisplayName, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(8, 0, 0, 0) };
         r.NameTb = nameTb;
         Grid.SetColumn(nameTb, 1);
         g.Children.Add(nameTb);
 
-        var sub = new TextBlock { Text = r.Subtitle, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, Foreground = Brush("Subtext"), FontSize = 12 };
+        var sub = new TextBlock { Text = r.Subtitle, VerticalAlignment = VerticalAlignment.Center, Foreground = Brush("Subtext"), FontSize = 12 };
         Grid.SetColumn(sub, 2); g.Children.Add(sub);
 
-        var date = new TextBlock { Text = r.DateText, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, Foreground = Brush("Subtext"), FontSize = 12 };
+        var date = new TextBlock { Text = r.DateText, VerticalAlignment = VerticalAlignment.Center, Foreground = Brush("Subtext"), FontSize = 12 };
         Grid.SetColumn(date, 3); g.Children.Add(date);
 
         return MakeRowBorder(g, r);
@@ -252,8 +252,8 @@ public partial class ResourcesWindow : Window
             FontSize = 12,
             FontWeight = FontWeight.SemiBold,
             Foreground = Brush("Subtext"),
-            HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center,
-            VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center
+            HorizontalAlignment = HorizontalAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center
         };
         var stack = new Grid();
         stack.Children.Add(placeholderTb);
@@ -268,7 +268,7 @@ public partial class ResourcesWindow : Window
             CornerRadius = new CornerRadius(6),
             ClipToBounds = true,
             Background = Brush("Card"),
-            VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center,
             Child = stack
         };
     }
@@ -283,14 +283,14 @@ public partial class ResourcesWindow : Window
         foreach (var col in HeaderGrid.ColumnDefinitions)
             g.ColumnDefinitions.Add(new ColumnDefinition(col.Width));
 
-        var name = new TextBlock { Text = r.DisplayName, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
+        var name = new TextBlock { Text = r.DisplayName, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
         r.NameTb = name;
         Grid.SetColumn(name, 0);
         g.Children.Add(name);
-        var sub = new TextBlock { Text = r.Subtitle, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, Foreground = Brush("Subtext"), FontSize = 12 };
+        var sub = new TextBlock { Text = r.Subtitle, VerticalAlignment = VerticalAlignment.Center, Foreground = Brush("Subtext"), FontSize = 12 };
         r.SubTb = sub;
         Grid.SetColumn(sub, 1); g.Children.Add(sub);
-        var date = new TextBlock { Text = r.DateText, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, Foreground = Brush("Subtext"), FontSize = 12 };
+        var date = new TextBlock { Text = r.DateText, VerticalAlignment = VerticalAlignment.Center, Foreground = Brush("Subtext"), FontSize = 12 };
         Grid.SetColumn(date, 2); g.Children.Add(date);
         return MakeRowBorder(g, r);
     }
@@ -304,31 +304,31 @@ public partial class ResourcesWindow : Window
             CornerRadius = new CornerRadius(4),
             ClipToBounds = true,
             Background = Brush("Card"),
-            VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center
+            VerticalAlignment = VerticalAlignment.Center
         };
         try
         {
             using var fs = File.OpenRead(r.FilePath);
             // Decoding to 144 px wide, twice the 72 px slot, keeps the thumbnail small in memory.
             // Any file that fails to open or decode shows "IMG" instead.
-            var bmp = Avalonia.Media.Imaging.Bitmap.DecodeToWidth(fs, 144, BitmapInterpolationMode.HighQuality);
+            var bmp = Bitmap.DecodeToWidth(fs, 144, BitmapInterpolationMode.HighQuality);
             iconBorder.Child = new Image { Source = bmp, Stretch = Stretch.Uniform };
         }
         catch
         {
-            iconBorder.Child = new TextBlock { Text = "IMG", HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, Foreground = Brush("Subtext"), FontSize = 11 };
+            iconBorder.Child = new TextBlock { Text = "IMG", HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Foreground = Brush("Subtext"), FontSize = 11 };
         }
         Grid.SetColumn(iconBorder, 0);
         g.Children.Add(iconBorder);
 
-        var name = new TextBlock { Text = r.DisplayName, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(8, 0, 0, 0) };
+        var name = new TextBlock { Text = r.DisplayName, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(8, 0, 0, 0) };
         r.NameTb = name;
         Grid.SetColumn(name, 1);
         g.Children.Add(name);
-        var sub = new TextBlock { Text = r.Subtitle, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, Foreground = Brush("Subtext"), FontSize = 12 };
+        var sub = new TextBlock { Text = r.Subtitle, VerticalAlignment = VerticalAlignment.Center, Foreground = Brush("Subtext"), FontSize = 12 };
         r.SubTb = sub;
         Grid.SetColumn(sub, 2); g.Children.Add(sub);
-        var date = new TextBlock { Text = r.DateText, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, Foreground = Brush("Subtext"), FontSize = 12 };
+        var date = new TextBlock { Text = r.DateText, VerticalAlignment = VerticalAlignment.Center, Foreground = Brush("Subtext"), FontSize = 12 };
         Grid.SetColumn(date, 3); g.Children.Add(date);
         return MakeRowBorder(g, r);
     }
@@ -343,7 +343,7 @@ public partial class ResourcesWindow : Window
             CornerRadius = new CornerRadius(4),
             ClipToBounds = true,
             Background = Brush("Card"),
-            VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center
+            VerticalAlignment = VerticalAlignment.Center
         };
         var bmp = DecodeServerIcon(r.IconBase64);
         if (bmp != null)
@@ -355,17 +355,17 @@ public partial class ResourcesWindow : Window
             iconBorder.Child = new Avalonia.Controls.Shapes.Path
             {
                 Data = Icons.Get("tab-servers"), Stretch = Stretch.Uniform,
-                Width = 16, Height = 16, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
+                Width = 16, Height = 16, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
                 Stroke = Brush("Subtext"), StrokeThickness = 1.6
             };
         }
         Grid.SetColumn(iconBorder, 0);
         g.Children.Add(iconBorder);
 
-        var name = new TextBlock { Text = r.DisplayName, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(8, 0, 0, 0) };
+        var name = new TextBlock { Text = r.DisplayName, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(8, 0, 0, 0) };
         Grid.SetColumn(name, 1);
         g.Children.Add(name);
-        var addr = new TextBlock { Text = r.Subtitle, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, Foreground = Brush("Subtext"), FontSize = 12 };
+        var addr = new TextBlock { Text = r.Subtitle, VerticalAlignment = VerticalAlignment.Center, Foreground = Brush("Subtext"), FontSize = 12 };
         Grid.SetColumn(addr, 2); g.Children.Add(addr);
         return MakeRowBorder(g, r);
     }
@@ -630,11 +630,11 @@ public partial class ResourcesWindow : Window
     private void AddAction(string iconKey, string text, EventHandler<RoutedEventArgs> handler,
         bool enabled = true, bool needSelection = false, bool needSingle = false)
     {
-        var content = new Grid { ColumnDefinitions = new ColumnDefinitions("20,*"), VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center };
-        var icon = new Avalonia.Controls.Shapes.Path { Data = Icons.Get(iconKey), VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center };
+        var content = new Grid { ColumnDefinitions = new ColumnDefinitions("20,*"), VerticalAlignment = VerticalAlignment.Center };
+        var icon = new Avalonia.Controls.Shapes.Path { Data = Icons.Get(iconKey), VerticalAlignment = VerticalAlignment.Center };
         Grid.SetColumn(icon, 0);
         content.Children.Add(icon);
-        var tb = new TextBlock { Text = text, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0) };
+        var tb = new TextBlock { Text = text, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0) };
         Grid.SetColumn(tb, 1);
         content.Children.Add(tb);
 
@@ -1040,7 +1040,7 @@ public partial class ResourcesWindow : Window
         var manifest = new { generated = DateTime.UtcNow.ToString("o"), mods = entries };
         try
         {
-            var json = System.Text.Json.JsonSerializer.Serialize(manifest, new JsonSerializerOptions { WriteIndented = true });
+            var json = JsonSerializer.Serialize(manifest, new JsonSerializerOptions { WriteIndented = true });
             await File.WriteAllTextAsync(saved.Path.LocalPath, json);
             await Dialogs.InfoAsync(this, "IxteBex", $"Экспортировано {entries.Count} файл(ов).");
         }
@@ -1247,7 +1247,7 @@ public partial class ResourcesWindow : Window
         var g = new Grid { ColumnDefinitions = new ColumnDefinitions("30,46,*,150,150") };
         // Tag and Key hold the name without ".disabled". As a result the row identity, and any
         // selection, does not depend on whether the mod is enabled.
-        var chk = new CheckBox { IsChecked = r.Enabled, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, Tag = r.Key };
+        var chk = new CheckBox { IsChecked = r.Enabled, VerticalAlignment = VerticalAlignment.Center, Tag = r.Key };
         chk.IsEnabled = !_serverMode;
         chk.IsCheckedChanged += (_, _) =>
         {
@@ -1261,16 +1261,16 @@ public partial class ResourcesWindow : Window
         Grid.SetColumn(iconBorder, 1);
         g.Children.Add(iconBorder);
 
-        var name = new TextBlock { Text = r.DisplayName, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
+        var name = new TextBlock { Text = r.DisplayName, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
         r.NameTb = name;
         Grid.SetColumn(name, 2);
         g.Children.Add(name);
 
-        var ver = new TextBlock { Text = r.Subtitle, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, Foreground = Brush("Subtext"), FontSize = 12 };
+        var ver = new TextBlock { Text = r.Subtitle, VerticalAlignment = VerticalAlignment.Center, Foreground = Brush("Subtext"), FontSize = 12 };
         r.SubTb = ver;
         Grid.SetColumn(ver, 3); g.Children.Add(ver);
 
-        var date = new TextBlock { Text = r.DateText, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, Foreground = Brush("Subtext"), FontSize = 12 };
+        var date = new TextBlock { Text = r.DateText, VerticalAlignment = VerticalAlignment.Center, Foreground = Brush("Subtext"), FontSize = 12 };
         Grid.SetColumn(date, 4); g.Children.Add(date);
 
         return MakeRowBorder(g, r);
@@ -1613,17 +1613,17 @@ public partial class ResourcesWindow : Window
         try
         {
             using var fs = File.OpenRead(path);
-            var bmp = new Avalonia.Media.Imaging.Bitmap(fs);
+            var bmp = new Bitmap(fs);
             var clip = Clipboard;
             // Without a clipboard the method stops here, and nothing is copied.
             if (clip == null) { await Dialogs.WarnAsync(this, "IxteBex", "Буфер обмена недоступен."); return; }
-            var item = new Avalonia.Input.DataTransferItem();
+            var item = new DataTransferItem();
             // The clipboard receives both the decoded bitmap and the file, so image targets
             // and file targets can each paste it.
             item.SetBitmap(bmp);
             var file = await StorageProvider.TryGetFileFromPathAsync(new Uri(path));
             if (file != null) item.SetFile(file);
-            var data = new Avalonia.Input.DataTransfer();
+            var data = new DataTransfer();
             data.Add(item);
             await clip.SetDataAsync(data);
             await Dialogs.InfoAsync(this, "IxteBex", "Скриншот скопирован в буфер обмена.");

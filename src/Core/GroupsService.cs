@@ -38,7 +38,7 @@ public static class GroupsService {
         // further down.
         _cache.Assignments ??= new Dictionary<string, string>();
         _cache.DisplayNames ??= new Dictionary<string, string>();
-        _cache.Orders ??= new Dictionary<string, System.Collections.Generic.List<string>>();
+        _cache.Orders ??= new Dictionary<string, List<string>>();
 
         Migrate(_cache);
         return _cache;
@@ -81,7 +81,7 @@ public static class GroupsService {
     }
 
 
-    public static System.Collections.Generic.IReadOnlyList<GroupDefinition> All =>
+    public static IReadOnlyList<GroupDefinition> All =>
         Load().Groups.OrderBy(g => g.Order).ThenBy(g => g.Name).ToList();
 
     public static GroupDefinition? Get(string id) =>
@@ -164,18 +164,18 @@ public static class GroupsService {
         Save();
     }
 
-    public static System.Collections.Generic.IReadOnlyList<string> GetOrder(string groupId) {
+    public static IReadOnlyList<string> GetOrder(string groupId) {
         var cfg = Load();
         return cfg.Orders.TryGetValue(groupId, out var list) && list is not null ? list : Array.Empty<string>();
     }
 
-    public static void SetOrder(string groupId, System.Collections.Generic.IEnumerable<string> keys) {
+    public static void SetOrder(string groupId, IEnumerable<string> keys) {
         var cfg = Load();
         // Duplicates are dropped and the first position is kept, so a, b, a, c becomes a, b, c.
         cfg.Orders[groupId] = keys.Distinct(StringComparer.Ordinal).ToList();
         Save();
     }
 
-    public static System.Collections.Generic.IEnumerable<GroupDefinition> ChildrenOf(string parentId) =>
+    public static IEnumerable<GroupDefinition> ChildrenOf(string parentId) =>
         All.Where(g => string.Equals(g.ParentId, parentId, StringComparison.Ordinal));
 }

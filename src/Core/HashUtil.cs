@@ -10,7 +10,7 @@ public static class HashUtil {
     /// Returns lowercase hex. The algo name is case-sensitive, so "sha512" gives 128 characters and
     /// "SHA512" throws.
     /// </summary>
-    public static async Task<string> ComputeAsync(string path, string algo, System.Threading.CancellationToken ct = default) {
+    public static async Task<string> ComputeAsync(string path, string algo, CancellationToken ct = default) {
         await using var fs = File.OpenRead(path);
         using HashAlgorithm h = algo switch {
             "sha512" => SHA512.Create(),

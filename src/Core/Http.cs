@@ -23,7 +23,7 @@ public static class Http {
         Client.DefaultRequestHeaders.UserAgent.ParseAdd("IxteBex/1.0 (github.com/zalnora/White)");
     }
 
-    public static async Task<byte[]> GetBytesAsync(string url, System.Threading.CancellationToken ct = default) {
+    public static async Task<byte[]> GetBytesAsync(string url, CancellationToken ct = default) {
         // Only the headers are awaited here, so an error status throws before any body is
         // downloaded.
         using var resp = await Client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct);
@@ -31,7 +31,7 @@ public static class Http {
         return await resp.Content.ReadAsByteArrayAsync(ct);
     }
 
-    public static async Task<string> GetStringAsync(string url, System.Threading.CancellationToken ct = default) {
+    public static async Task<string> GetStringAsync(string url, CancellationToken ct = default) {
         var bytes = await GetBytesAsync(url, ct);
         return Encoding.UTF8.GetString(bytes);
     }
@@ -40,7 +40,7 @@ public static class Http {
     /// This does not throw on an error status: the caller gets the status code and whatever body
     /// came back.
     /// </summary>
-    public static async Task<(int Status, string Body)> PostJsonResultAsync(string url, string jsonBody, System.Threading.CancellationToken ct = default) {
+    public static async Task<(int Status, string Body)> PostJsonResultAsync(string url, string jsonBody, CancellationToken ct = default) {
         using var req = new HttpRequestMessage(HttpMethod.Post, url) {
             Content = new StringContent(jsonBody, Encoding.UTF8, "application/json"),
         };
@@ -51,7 +51,7 @@ public static class Http {
 
     public static async Task<string> PostJsonAsync(string url,
                                                    string jsonBody,
-                                                   System.Threading.CancellationToken ct = default,
+                                                   CancellationToken ct = default,
                                                    Dictionary<string, string>? headers = null) {
         using var req = new HttpRequestMessage(HttpMethod.Post, url) {
             Content = new StringContent(jsonBody, Encoding.UTF8, "application/json"),

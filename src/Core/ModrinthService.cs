@@ -218,7 +218,7 @@ public static class ModrinthService
         try
         {
             Directory.CreateDirectory(IconCacheDir);
-            byte[] bytes = await Core.Http.GetBytesAsync(url, ct);
+            byte[] bytes = await Http.GetBytesAsync(url, ct);
             string path = IconPathFor(url);
             await File.WriteAllBytesAsync(path, bytes, ct);
             return path;

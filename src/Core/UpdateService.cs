@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Formats.Tar;
 using System.IO;
 using System.IO.Compression;
 using System.Runtime.InteropServices;
@@ -56,9 +57,8 @@ namespace IxteBex.Core
             IProgress<Progress>? progress = null, CancellationToken ct = default)
         {
             string url = string.IsNullOrWhiteSpace(urlOverride) ? BuildUpdateUrl(version) : urlOverride!;
-            string tmp = Path.GetTempPath();
             // Уникальная папка сессии обновления — параллельные обновления не конфликтуют.
-            string tempBase = Path.Combine(tmp, $"ixtebex-update-{Environment.ProcessId}-{DateTime.Now.Ticks}");
+            string tempBase = Path.Combine(Path.GetTempPath(), $"ixtebex-update-{Environment.ProcessId}-{DateTime.Now.Ticks}");
             string unpackDir = Path.Combine(tempBase, "unpacked");
             Directory.CreateDirectory(unpackDir);
             string archivePath = Path.Combine(tempBase, GetArchiveFileName());
@@ -73,7 +73,7 @@ namespace IxteBex.Core
                 if (now - lastReport >= 150 || done == total)
                 {
                     lastReport = now;
-                    progress?.Report(new Progress((long)done, total, ""));
+                    progress?.Report(new Progress(done, total, ""));
                 }
             }, ct);
 
@@ -180,7 +180,7 @@ namespace IxteBex.Core
         {
             if (archivePath.EndsWith(".zip", StringComparison.OrdinalIgnoreCase))
             {
-                using (var zip = System.IO.Compression.ZipFile.OpenRead(archivePath))
+                using (var zip = ZipFile.OpenRead(archivePath))
                 {
                     foreach (var entry in zip.Entries)
                     {
@@ -196,22 +196,22 @@ namespace IxteBex.Core
             else
             {
                 using var fs = File.OpenRead(archivePath);
-                using var gz = new System.IO.Compression.GZipStream(fs, System.IO.Compression.CompressionMode.Decompress);
-                using var tar = new System.Formats.Tar.TarReader(gz, leaveOpen: false);
+                using var gz = new GZipStream(fs, CompressionMode.Decompress);
+                using var tar = new TarReader(gz, leaveOpen: false);
                 string rootFull = Path.GetFullPath(destDir);
-                System.Formats.Tar.TarEntry? e;
+                TarEntry? e;
                 while ((e = tar.GetNextEntry(copyData: false)) != null)
                 {
                     ct.ThrowIfCancellationRequested();
-                    if (e.EntryType != System.Formats.Tar.TarEntryType.RegularFile
-                        && e.EntryType != System.Formats.Tar.TarEntryType.V7RegularFile
-                        && e.EntryType != System.Formats.Tar.TarEntryType.Directory) continue;
+                    if (e.EntryType != TarEntryType.RegularFile
+                        && e.EntryType != TarEntryType.V7RegularFile
+                        && e.EntryType != TarEntryType.Directory) continue;
                     string name = (e.Name ?? "").Replace('\\', '/').TrimStart('/');
                     if (name.Length == 0) continue;
                     string target = Path.GetFullPath(Path.Combine(rootFull, name));
                     if (!target.StartsWith(rootFull, StringComparison.OrdinalIgnoreCase)) continue;
 
-                    if (e.EntryType == System.Formats.Tar.TarEntryType.Directory)
+                    if (e.EntryType == TarEntryType.Directory)
                     {
                         Directory.CreateDirectory(target);
                         continue;
